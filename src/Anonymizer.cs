@@ -236,7 +236,7 @@ namespace DICOMCommon
 
                 // Releases the COM iterator for each item at once rather than waiting for garbage
                 // collection. This stops long sequences from holding many native objects.
-                if (elItOut != null)
+                if (elItOut != null && Marshal.IsComObject(elItOut))
                     Marshal.ReleaseComObject(elItOut);
 
                 objItInput.Next();

@@ -6,7 +6,7 @@ namespace DICOMCommon
     /// <summary>
     /// Holds metadata about the base media item which will be converted to DICOM.
     /// </summary>
-    public class BaseMedia : DICOMIZERInterfaces.IDicomizable
+    public class BaseMedia : IDicomizable
     {
         private string _FileOutputPath;
         protected MediaTypes _Type;
@@ -61,15 +61,15 @@ namespace DICOMCommon
         public virtual void ToDICOM(DCXOBJ output)
         {
             this.SeriesInstanceUID = DCXFunctions.GetElementValueAsString(output,
-                (uint)DICOM_TAGS_ENUM.seriesInstanceUID,
+                (int)DICOM_TAGS_ENUM.seriesInstanceUID,
                 false);
 
             this.SOPInstanceUID = DCXFunctions.GetElementValueAsString(output,
-                (uint)DICOM_TAGS_ENUM.sopInstanceUID,
+                (int)DICOM_TAGS_ENUM.sopInstanceUID,
                 false);
 
             this.SOPClassUID = DCXFunctions.GetElementValueAsString(output,
-                (uint)DICOM_TAGS_ENUM.sopClassUid,
+                (int)DICOM_TAGS_ENUM.sopClassUid,
                 false);
 
             // The comment is written only when it was edited away from the default. Trim applies

@@ -160,7 +160,7 @@ namespace	DICOMCommon
             {
                 // The COM object is released on every path, including a return from try or a COM
                 // exception.
-                if (dcxreq != null)
+                if (dcxreq != null && Marshal.IsComObject(dcxreq))
                     Marshal.ReleaseComObject(dcxreq);
             }
         }

@@ -104,7 +104,7 @@ namespace DICOMCommon
             attr.Value = UseUnicode ? "true" : "false";
             elDoc.Attributes.Append(attr);
             LoadFromIterator(it, doc, elDoc, ForEdit, UseUnicode);
-            if (it != null)
+            if (it != null && System.Runtime.InteropServices.Marshal.IsComObject(it))
                 System.Runtime.InteropServices.Marshal.ReleaseComObject(it);
             // The tree is cached only after a full load, so a load that throws leaves no entry.
             Structures.Add(new OneStructure(PathToDICOM, doc));
@@ -386,7 +386,7 @@ namespace DICOMCommon
                 counter++;
                 rzdcxLib.DCXELMIterator itElm = (it.Get()).iterator();
                 LoadFromIterator(itElm, doc, nodeSeq, ForEdit, UseUnicode);
-                if (itElm != null)
+                if (itElm != null && System.Runtime.InteropServices.Marshal.IsComObject(itElm))
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(itElm);
                 it.Next();
             }

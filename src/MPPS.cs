@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using rzdcxLib;
-using LocalDicomSecurity;
 
 namespace DICOMCommon
 {
@@ -172,7 +171,7 @@ namespace DICOMCommon
                 // set the correct performed sequence_item
                 if (Series != null)
                 {
-                    Series.MySequenceTag = medium.Type == BaseMedia.MediaType.StillMedia ? DICOM_TAGS_ENUM.I_REF_IMAGE_SEQ :
+                    Series.MySequenceTag = medium.Type == MediaTypes.Image ? DICOM_TAGS_ENUM.I_REF_IMAGE_SEQ :
                                                                                            DICOM_TAGS_ENUM.I_REF_NON_IMAGE_COMPOSITE_SOP_INSTANCE_SEQ;
 
                 }

@@ -1,6 +1,5 @@
 using System;
 using rzdcxLib;
-using LocalDicomSecurity;
 
 
 namespace DICOMCommon

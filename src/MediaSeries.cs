@@ -4,7 +4,7 @@ using System.IO;
 
 namespace DICOMCommon
 {
-    public class MediaSeries : DICOMIZERInterfaces.IDicomizable
+    public class MediaSeries : IDicomizable
     {
         private string _SeriesOutputPath;
         private string _SeriesInstanceUID;

@@ -114,7 +114,7 @@ namespace DICOMCommon
                         TextReportMedia trm = (TextReportMedia)media;
                         trm.MyFormat = _parameters.repFormat;
                         trm.ReportTitle = _parameters.reportTitle;
-                        if (_parameters.repFormat == ReportFormat.DICOM_SR)
+                        if (_parameters.repFormat == ReportFormat.SR)
                             _SRReportSeries.AddMedia(trm);
                         else
                             _PDFReportSeries.AddMedia(trm);
@@ -161,7 +161,7 @@ namespace DICOMCommon
 
                     DICOMFileWriter.InsertInstanceElements(output, instanceNumber);
 
-                    if (media is TextReportMedia && ((TextReportMedia)media).MyFormat == ReportFormat.DICOM_SR)
+                    if (media is TextReportMedia && ((TextReportMedia)media).MyFormat == ReportFormat.SR)
                     {
                         DCXFunctions.InsertElement(output,
                             DICOM_TAGS_ENUM.Modality,
@@ -191,15 +191,15 @@ namespace DICOMCommon
                     if (isMultiframe)
                     {
                         media.SeriesInstanceUID = DCXFunctions.GetElementValueAsString(output,
-						    (uint)DICOM_TAGS_ENUM.seriesInstanceUID,
+						    (int)DICOM_TAGS_ENUM.seriesInstanceUID,
 						    false);
 
 				        media.SOPInstanceUID = DCXFunctions.GetElementValueAsString(output,
-						    (uint)DICOM_TAGS_ENUM.sopInstanceUID,
+						    (int)DICOM_TAGS_ENUM.sopInstanceUID,
                             false);
 
                         media.SOPClassUID = DCXFunctions.GetElementValueAsString(output,
-						    (uint)DICOM_TAGS_ENUM.sopClassUid,
+						    (int)DICOM_TAGS_ENUM.sopClassUid,
 						    false);
                     }
                     else

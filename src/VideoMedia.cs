@@ -38,7 +38,7 @@ namespace DICOMCommon
             _VIDEO_PROPS.NumberOfFrames = pNumberOfFrames;
             _VIDEO_PROPS.PixelAspectRatioX = pPixelAspectRatioX;
             _VIDEO_PROPS.PixelAspectRatioY = pPixelAspectRatioY;
-            _VIDEO_PROPS.VideoFormat = pVideoFormat == VideoFormat.MP2 ? VIDEO_FORMAT.VIDEO_FORMAT_MP2 : VIDEO_FORMAT.VIDEO_FORMAT_MPEG4;
+            _VIDEO_PROPS.VideoFormat = pVideoFormat == VideoFormat.MPEG2 ? VIDEO_FORMAT.VIDEO_FORMAT_MP2 : VIDEO_FORMAT.VIDEO_FORMAT_MPEG4;
             _VIDEO_PROPS.width = pWidth;
         }
     }
