@@ -7,7 +7,8 @@ export MONO_IOMAP=all
 dotnet build -nologo -v q DICOMCommon.Tests.csproj || exit 1
 runner=$(find "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48" -name xunit.console.exe | head -n 1)
 bash peers.sh start || { bash peers.sh stop; exit 1; }
-mono "$runner" bin/Debug/net48/DICOMCommon.Tests.dll -noshadow -parallel none -xml bin/results.xml
+# The tests' user folders (Documents, logs, edited files) go to a new, empty home.
+HOME=$(mktemp -d) mono "$runner" bin/Debug/net48/DICOMCommon.Tests.dll -noshadow -parallel none -xml bin/results.xml
 rc=$?
 bash peers.sh stop
 passed=$(grep -o 'result="Pass"' bin/results.xml 2>/dev/null | wc -l)
