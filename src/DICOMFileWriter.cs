@@ -80,6 +80,7 @@ namespace DICOMCommon
         {
             InsertText(obj, DICOM_TAGS_ENUM.SeriesInstanceUID, series.SeriesInstanceUID);
             InsertText(obj, DICOM_TAGS_ENUM.SeriesNumber, series.SeriesNumber);
+            InsertText(obj, DICOM_TAGS_ENUM.Manufacturer, "");
         }
 
         /// <summary>

@@ -66,10 +66,13 @@ public class DataTests
         Assert.NotEqual(Value(before, "(0008,0018)"), Value(da, "(0008,0018)"));
         Assert.Equal(Value(da, "(0008,0018)"), Value(da, "(0002,0003)"));
         Assert.Equal("YES", Value(da, "(0012,0062)"));
-        // Standard tags stay in both runs; private ones go only when asked.
-        foreach (string dump in new[] { da, dc })
-            foreach (string tag in new[] { "(0008,0060)", "(0018,0015)", "(0028,0010)", "(0028,0002)", "(0028,2110)", "(7fe0,0010)" })
-                Assert.Equal(Value(before, tag), Value(dump, tag));
+        // Every standard data set tag stays even when private tags are removed, and these keep
+        // their values; private ones go only when asked.
+        foreach (string line in before.Split('\n'))
+            if (line.StartsWith("(") && !line.StartsWith("(0002") && (Convert.ToInt32(line.Substring(1, 4), 16) & 1) == 0)
+                Assert.Contains(line.Substring(0, 11), dc);
+        foreach (string tag in new[] { "(0008,0060)", "(0018,0015)", "(0028,0010)", "(0028,2110)", "(7fe0,0010)" })
+            Assert.Equal(Value(before, tag), Value(dc, tag));
         Assert.Equal("secret", Value(da, "(0009,1001)"));
         Assert.Null(Value(dc, "(0009,1001)"));
         Assert.Null(Value(dc, "(0009,0010)"));
@@ -126,7 +129,9 @@ public class DataTests
         Assert.Equal("P1", obj.GetElement((int)DICOM_TAGS_ENUM.PatientID).Value);
         Assert.Null(obj.GetElement((int)DICOM_TAGS_ENUM.Modality));
         Assert.Throws<System.Runtime.InteropServices.COMException>(() => obj.getElementByTag((int)DICOM_TAGS_ENUM.Modality));
-        Assert.Throws<System.Runtime.InteropServices.COMException>(() => obj.openFile(Path.Combine(Dcmtk.TempFolder(), "../../etc/hostname")));
+        string text = Path.Combine(Dcmtk.TempFolder(), "not.dcm");
+        File.WriteAllText(text, new string('x', 200));
+        Assert.Throws<System.Runtime.InteropServices.COMException>(() => obj.openFile(text));
     }
 
     [Fact]

@@ -80,9 +80,12 @@ public class HostTests
     [Fact]
     public void TasksRunTheirContinuationsAndAbortWhenLate()
     {
-        ManualResetEvent done = new ManualResetEvent(false);
+        // The action waits until its continuation is attached: one attached after the action
+        // ended is never run.
+        ManualResetEvent attached = new ManualResetEvent(false), done = new ManualResetEvent(false);
         string order = "";
-        Task.Factory.StartNew(() => order += "action,").ContinueWith(t => { order += "continuation"; done.Set(); });
+        Task.Factory.StartNew(() => { attached.WaitOne(); order += "action,"; }).ContinueWith(t => { order += "continuation"; done.Set(); });
+        attached.Set();
         Assert.True(done.WaitOne(5000));
         Assert.Equal("action,continuation", order);
 
