@@ -241,7 +241,8 @@ namespace rzdcxLib
         public void SetRawDataEx(long address, int length)
         {
             byte[] data = new byte[length];
-            Marshal.Copy(new IntPtr(address), data, 0, length);
+            if (length > 0)
+                Marshal.Copy(new IntPtr(address), data, 0, length);
             SetBytes(data);
         }
 

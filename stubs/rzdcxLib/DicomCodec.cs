@@ -35,7 +35,7 @@ namespace rzdcxLib
     {
         public const string ImplicitLittleEndian = "1.2.840.10008.1.2";
         public const string ExplicitLittleEndian = "1.2.840.10008.1.2.1";
-        const string ImplementationClassUID = "2.25.305821467339052768297405385826345530907";
+        internal const string ImplementationClassUID = "2.25.305821467339052768297405385826345530907";
         const int PixelData = 0x7FE00010;
         const int Item = unchecked((int)0xFFFEE000), ItemEnd = unchecked((int)0xFFFEE00D), SequenceEnd = unchecked((int)0xFFFEE0DD);
         const uint Undefined = 0xFFFFFFFF;
