@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -64,24 +63,24 @@ namespace DICOMCommon.Tests
                 string expected = action == ConversionAction.CreateDICOMDIR ? root + "/PT001/ST001/" + dicomdirName[i] :
                     archive ? root + "/" + m.SeriesInstanceUID + "/" + m.SOPInstanceUID + ".dcm" : root + "/" + plainName[i];
                 Assert.Equal(expected, m.OutputPath);
-                string dump = Tool.Dump(m.OutputPath);
-                Assert.Equal("Doe^Jane", Tool.Value(dump, "0010,0010"));
-                Assert.Equal("P1", Tool.Value(dump, "0010,0020"));
-                Assert.Equal(info.StudyInstanceUID, Tool.Value(dump, "0020,000d"));
-                Assert.Equal(m.SeriesInstanceUID, Tool.Value(dump, "0020,000e"));
-                Assert.Equal(m.SOPInstanceUID, Tool.Value(dump, "0008,0018"));
-                Assert.Equal(expectedClass[i], Tool.Value(dump, "0008,0016"));
-                Assert.Equal(i == 1 ? "changed" : null, Tool.Value(dump, "0020,4000"));
-                Assert.Equal(new[] { "1", "1", "4", "5", "2" }[i], Tool.Value(dump, "0020,0011"));
+                string dump = Dcmtk.Dump(m.OutputPath);
+                Assert.Equal("Doe^Jane", Dcmtk.Value(dump, "0010,0010"));
+                Assert.Equal("P1", Dcmtk.Value(dump, "0010,0020"));
+                Assert.Equal(info.StudyInstanceUID, Dcmtk.Value(dump, "0020,000d"));
+                Assert.Equal(m.SeriesInstanceUID, Dcmtk.Value(dump, "0020,000e"));
+                Assert.Equal(m.SOPInstanceUID, Dcmtk.Value(dump, "0008,0018"));
+                Assert.Equal(expectedClass[i], Dcmtk.Value(dump, "0008,0016"));
+                Assert.Equal(i == 1 ? "changed" : null, Dcmtk.Value(dump, "0020,4000"));
+                Assert.Equal(new[] { "1", "1", "4", "5", "2" }[i], Dcmtk.Value(dump, "0020,0011"));
             }
-            Assert.Equal("4", Tool.Value(Tool.Dump(media[1].OutputPath), "0028,0010"));
-            Tool.Run("dcm2pnm", media[0].OutputPath, Path.Combine(_dir, "a.ppm"));
-            string video = Tool.Dump(media[3].OutputPath);
-            Assert.Contains("1.2.840.10008.1.2.4.100", Tool.Value(video, "0002,0010"));
-            Assert.Equal("25", Tool.Value(video, "0028,0008"));
-            Assert.Equal("40", Tool.Value(video, "0018,1063"));
-            string report = Tool.Dump(media[4].OutputPath);
-            Assert.Equal("SR", Tool.Value(report, "0008,0060"));
+            Assert.Equal("4", Dcmtk.Value(Dcmtk.Dump(media[1].OutputPath), "0028,0010"));
+            Dcmtk.Run("dcm2pnm", media[0].OutputPath, Path.Combine(_dir, "a.ppm"));
+            string video = Dcmtk.Dump(media[3].OutputPath);
+            Assert.Contains("1.2.840.10008.1.2.4.100", Dcmtk.Value(video, "0002,0010"));
+            Assert.Equal("25", Dcmtk.Value(video, "0028,0008"));
+            Assert.Equal("40", Dcmtk.Value(video, "0018,1063"));
+            string report = Dcmtk.Dump(media[4].OutputPath);
+            Assert.Equal("SR", Dcmtk.Value(report, "0008,0060"));
             Assert.Contains("[Findings title]", report);
             Assert.Contains("[The report text]", report);
         }
@@ -104,23 +103,23 @@ namespace DICOMCommon.Tests
 
             string[] files = procedure.GetFilesToSend();
             Assert.Equal(2, files.Length); // the multiframe object and the report
-            string frames = Tool.Dump(files[0]);
-            Assert.Equal("1.2.840.10008.5.1.4.1.1.7.4", Tool.Value(frames, "0008,0016"));
-            Assert.Equal("2", Tool.Value(frames, "0028,0008"));
-            Assert.Equal("6", Tool.Value(frames, "0028,0010"));
-            Assert.Equal("second", Tool.Value(frames, "0020,4000"));
-            Assert.Equal("XC", Tool.Value(frames, "0008,0060"));
-            Assert.Equal("Template Hospital", Tool.Value(frames, "0008,0080"));
-            Tool.Run("dcm2pnm", "+Fa", files[0], Path.Combine(_dir, "frame"));
+            string frames = Dcmtk.Dump(files[0]);
+            Assert.Equal("1.2.840.10008.5.1.4.1.1.7.4", Dcmtk.Value(frames, "0008,0016"));
+            Assert.Equal("2", Dcmtk.Value(frames, "0028,0008"));
+            Assert.Equal("6", Dcmtk.Value(frames, "0028,0010"));
+            Assert.Equal("second", Dcmtk.Value(frames, "0020,4000"));
+            Assert.Equal("XC", Dcmtk.Value(frames, "0008,0060"));
+            Assert.Equal("Template Hospital", Dcmtk.Value(frames, "0008,0080"));
+            Dcmtk.Run("dcm2pnm", "+Fa", files[0], Path.Combine(_dir, "frame"));
             Assert.Equal("Template Hospital", procedure.GetProcedureInfo().InstitutionName);
 
-            string report = Tool.Dump(files[1]);
-            Assert.Equal(PDF, Tool.Value(report, "0008,0016"));
-            Assert.Equal("OT", Tool.Value(report, "0008,0060"));
-            Assert.Equal("Findings title", Tool.Value(report, "0042,0010"));
+            string report = Dcmtk.Dump(files[1]);
+            Assert.Equal(PDF, Dcmtk.Value(report, "0008,0016"));
+            Assert.Equal("OT", Dcmtk.Value(report, "0008,0060"));
+            Assert.Equal("Findings title", Dcmtk.Value(report, "0042,0010"));
             Assert.False(File.Exists(Path.Combine(_dir, "out", "tmp.pdf")));
             string pdfOut = Path.Combine(_dir, "report.pdf");
-            Tool.Run("dcm2pdf", files[1], pdfOut);
+            Dcmtk.Run("dcm2pdf", files[1], pdfOut);
             string pdf = File.ReadAllText(pdfOut);
             Assert.StartsWith("%PDF-1.4", pdf);
             Assert.Contains("/BaseFont /Helvetica", pdf);
@@ -134,7 +133,7 @@ namespace DICOMCommon.Tests
             ConversionParameters parameters = Parameters(ConversionAction.Convert, false, ReportFormat.SR);
             procedure.PrepareStudy(parameters, null).WriteDICOMFiles();
             string first = Path.Combine(_dir, "out", "a.jpg.dcm");
-            string before = Tool.Value(Tool.Dump(first), "0008,0018");
+            string before = Dcmtk.Value(Dcmtk.Dump(first), "0008,0018");
             List<string> asked = new List<string>();
             Queue<OverrideAction> answers = new Queue<OverrideAction>(new[] { OverrideAction.No, OverrideAction.YesToAll });
             DICOMFileWriter._ObtainOverrideActionFromUser = f => { asked.Add(Path.GetFileName(f)); return answers.Dequeue(); };
@@ -142,16 +141,16 @@ namespace DICOMCommon.Tests
             procedure.PrepareStudy(parameters, null).WriteDICOMFiles();
 
             Assert.Equal(new[] { "a.jpg.dcm", "b.png.dcm" }, asked);
-            Assert.Equal(before, Tool.Value(Tool.Dump(first), "0008,0018"));
+            Assert.Equal(before, Dcmtk.Value(Dcmtk.Dump(first), "0008,0018"));
             BaseMedia png = procedure.GetAllConvertedInstances()[1];
-            Assert.Equal(png.SOPInstanceUID, Tool.Value(Tool.Dump(png.OutputPath), "0008,0018"));
+            Assert.Equal(png.SOPInstanceUID, Dcmtk.Value(Dcmtk.Dump(png.OutputPath), "0008,0018"));
             Assert.Equal(2, procedure.GetProcedureInfo().NumOfImages); // the skipped file is not counted
 
             DICOMFileWriter._ObtainOverrideActionFromUser = f => OverrideAction.Cancel;
             procedure.GetProcedureInfo().NumOfImages = -1;
             procedure.PrepareStudy(parameters, null).WriteDICOMFiles();
             Assert.Equal(-1, procedure.GetProcedureInfo().NumOfImages);
-            Assert.Equal(before, Tool.Value(Tool.Dump(first), "0008,0018"));
+            Assert.Equal(before, Dcmtk.Value(Dcmtk.Dump(first), "0008,0018"));
         }
 
         [Fact]
@@ -162,8 +161,8 @@ namespace DICOMCommon.Tests
             string cd = procedure.GetProcedureInfo().OutputPath;
 
             DICOMDIRHandler.CreateDICOMDIR(cd);
-            string dicomdir = Tool.Dump(Path.Combine(cd, "DICOMDIR"));
-            Assert.Equal("RZ_MODALIZERPLUS", Tool.Value(dicomdir, "0004,1130"));
+            string dicomdir = Dcmtk.Dump(Path.Combine(cd, "DICOMDIR"));
+            Assert.Equal("RZ_MODALIZERPLUS", Dcmtk.Value(dicomdir, "0004,1130"));
             Assert.Equal(5, Regex.Matches(dicomdir, @"\(0004,1430\) CS \[(IMAGE|ENCAP DOC|SR DOCUMENT)").Count);
             Assert.Contains(@"[PT001\ST001\SE005\IMG00001]", dicomdir);
             GlobalObjects.IsFromCD(Path.Combine(cd, "DICOMDIR"));
@@ -261,40 +260,6 @@ namespace DICOMCommon.Tests
             string path = Path.Combine(_dir, name);
             obj.saveFile(path);
             return path;
-        }
-
-        /// <summary>Runs the dcmtk tools that check what the library wrote.</summary>
-        private static class Tool
-        {
-            /// <summary>Runs the tool and fails on a non-zero exit or an error line; gives its output.</summary>
-            public static string Run(string tool, params string[] args)
-            {
-                ProcessStartInfo info = new ProcessStartInfo(tool, string.Join(" ", args.Select(a => "\"" + a + "\"")));
-                info.UseShellExecute = false;
-                info.RedirectStandardOutput = true;
-                info.RedirectStandardError = true;
-                using (Process p = Process.Start(info))
-                {
-                    var errors = p.StandardError.ReadToEndAsync();
-                    string output = p.StandardOutput.ReadToEnd();
-                    p.WaitForExit();
-                    Assert.True(p.ExitCode == 0 && !errors.Result.Contains("E: "), tool + ": " + errors.Result);
-                    return output;
-                }
-            }
-
-            /// <summary>The whole file, UIDs as numbers, long values in full.</summary>
-            public static string Dump(string path)
-            {
-                return Run("dcmdump", "-Un", "+L", path);
-            }
-
-            /// <summary>The value of the first element of the tag ("gggg,eeee", lower case), or null.</summary>
-            public static string Value(string dump, string tag)
-            {
-                Match m = Regex.Match(dump, @"^\s*\(" + tag + @"\) \w\w (?:\[([^\]]*)\]|=(\S+)|(\d+))", RegexOptions.Multiline);
-                return !m.Success ? null : m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Success ? m.Groups[2].Value : m.Groups[3].Value;
-            }
         }
     }
 }

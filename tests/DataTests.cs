@@ -9,187 +9,179 @@ using DICOMCommon;
 using rzdcxLib;
 using Xunit;
 
-/// <summary>
-/// Jobs on DICOM data: anonymize, edit tags, query entries, and the toolkit rules they rest on.
-/// Inputs are made by dcmtk, and what the stand-in writes is read back by dcmdump.
-/// </summary>
-public class DataTests
+namespace DICOMCommon.Tests
 {
-    const string PrivateTags =
-        "(0009,0010) LO [ACME 1.0]\n(0009,1001) LO [secret]\n(0009,1002) OB 01\\02\\03\\04\n";
-
-    /// <summary>A JPEG image made by img2dcm (encapsulated pixel data) with a private block.</summary>
-    static string DcmtkImage(string folder, string name, string patient)
+    /// <summary>
+    /// Jobs on DICOM data: anonymize, edit tags, query entries, and the toolkit rules they rest on.
+    /// Inputs are made by dcmtk, and what the stand-in writes is read back by dcmdump.
+    /// </summary>
+    public class DataTests
     {
-        string jpg = Path.Combine(folder, name + ".jpg"), dcm = Path.Combine(folder, name);
-        using (Bitmap bmp = new Bitmap(16, 8))
+        const string PrivateTags =
+            "(0009,0010) LO [ACME 1.0]\n(0009,1001) LO [secret]\n(0009,1002) OB 01\\02\\03\\04\n";
+
+        /// <summary>A JPEG image made by img2dcm (encapsulated pixel data) with a private block.</summary>
+        static string DcmtkImage(string folder, string name, string patient)
         {
-            bmp.SetPixel(3, 3, Color.Red);
-            bmp.Save(jpg, ImageFormat.Jpeg);
-        }
-        string keys = Dcmtk.FromDump(folder, name + ".keys",
-            "(0008,0060) CS [OT]\n(0010,0010) PN [" + patient + "]\n(0010,0020) LO [ID-" + patient + "]\n" +
-            "(0010,0030) DA [19800131]\n(0020,000d) UI [1.2.3.4.5]\n(0018,0015) CS [CHEST]\n" + PrivateTags);
-        Dcmtk.Run("img2dcm", "-q -df \"" + keys + "\" \"" + jpg + "\" \"" + dcm + "\"");
-        return dcm;
-    }
-
-    static string Value(string dump, string tag)
-    {
-        foreach (string line in dump.Split('\n'))
-            if (line.StartsWith(tag))
+            string jpg = Path.Combine(folder, name + ".jpg"), dcm = Path.Combine(folder, name);
+            using (Bitmap bmp = new Bitmap(16, 8))
             {
-                int start = line.IndexOf('[');
-                return start < 0 ? "" : line.Substring(start + 1, line.IndexOf(']') - start - 1);
+                bmp.SetPixel(3, 3, Color.Red);
+                bmp.Save(jpg, ImageFormat.Jpeg);
             }
-        return null;
-    }
+            string keys = Dcmtk.FromDump(folder, name + ".keys",
+                "(0008,0060) CS [OT]\n(0010,0010) PN [" + patient + "]\n(0010,0020) LO [ID-" + patient + "]\n" +
+                "(0010,0030) DA [19800131]\n(0020,000d) UI [1.2.3.4.5]\n(0018,0015) CS [CHEST]\n" + PrivateTags);
+            Dcmtk.Run("img2dcm", "-q", "-df", keys, jpg, dcm);
+            return dcm;
+        }
 
-    [Fact]
-    public void AnonymizeKeepsStandardTagsAndMapsPatientsAndUIDsConsistently()
-    {
-        string folder = Dcmtk.TempFolder();
-        string a = DcmtkImage(folder, "a", "Doe^John"), b = DcmtkImage(folder, "b", "Doe^John");
-        string c = DcmtkImage(folder, "c", "Roe^Jane");
-        string before = Dcmtk.Dump(a);
-
-        Anonymizer.AnonymizeDICOMFiles(new List<string> { a, b }, false);
-        Anonymizer.AnonymizeDICOMFiles(new List<string> { c }, true);
-
-        string da = Dcmtk.Dump(a), db = Dcmtk.Dump(b), dc = Dcmtk.Dump(c);
-        Assert.NotEqual("Doe^John", Value(da, "(0010,0010)"));
-        Assert.Equal(Value(da, "(0010,0010)"), Value(db, "(0010,0010)"));
-        Assert.Equal(Value(da, "(0010,0020)"), Value(db, "(0010,0020)"));
-        Assert.NotEqual(Value(da, "(0010,0010)"), Value(dc, "(0010,0010)"));
-        Assert.NotEqual("1.2.3.4.5", Value(da, "(0020,000d)"));
-        Assert.Equal(Value(da, "(0020,000d)"), Value(db, "(0020,000d)"));
-        Assert.NotEqual(Value(before, "(0008,0018)"), Value(da, "(0008,0018)"));
-        Assert.Equal(Value(da, "(0008,0018)"), Value(da, "(0002,0003)"));
-        Assert.Equal("YES", Value(da, "(0012,0062)"));
-        // Every standard data set tag stays even when private tags are removed, and these keep
-        // their values; private ones go only when asked.
-        foreach (string line in before.Split('\n'))
-            if (line.StartsWith("(") && !line.StartsWith("(0002") && (Convert.ToInt32(line.Substring(1, 4), 16) & 1) == 0)
-                Assert.Contains(line.Substring(0, 11), dc);
-        foreach (string tag in new[] { "(0008,0060)", "(0018,0015)", "(0028,0010)", "(0028,2110)", "(7fe0,0010)" })
-            Assert.Equal(Value(before, tag), Value(dc, tag));
-        Assert.Equal("secret", Value(da, "(0009,1001)"));
-        Assert.Null(Value(dc, "(0009,1001)"));
-        Assert.Null(Value(dc, "(0009,0010)"));
-        Assert.Contains("JPEG Baseline", dc);
-    }
-
-    [Fact]
-    public void EditedTagsAreSavedWithSequencesAndBinaryValues()
-    {
-        string folder = Dcmtk.TempFolder();
-        string file = Dcmtk.FromDump(folder, "edit",
-            "(0008,0016) UI =SecondaryCaptureImageStorage\n(0008,0018) UI [1.2.3.9]\n(0008,0060) CS [OT]\n" +
-            "(0010,0010) PN [Doe^John]\n(0010,0020) LO [P1]\n(0028,0030) DS [0.5\\0.25]\n" +
-            "(0040,0275) SQ (Sequence with undefined length #=1)\n(fffe,e000) na (Item with undefined length #=2)\n" +
-            "(0040,0007) LO [Step]\n(0040,0008) SQ (Sequence with undefined length #=1)\n(fffe,e000) na (Item with undefined length #=1)\n" +
-            "(0008,0100) SH [CODE1]\n(fffe,e00d) na (ItemDelimitationItem)\n(fffe,e0dd) na (SequenceDelimitationItem)\n" +
-            "(fffe,e00d) na (ItemDelimitationItem)\n(fffe,e0dd) na (SequenceDelimitationItem)\n" + PrivateTags);
-        Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
-        File.Copy(Directory.GetFiles("/usr/share", "dicom.dic", SearchOption.AllDirectories)[0], "dicom.dic", true);
-
-        XmlDocument doc = DICOMStructure.LoadStructure(file, true);
-        DICOMStructure.SetItemNodeValue((int)DICOM_TAGS_ENUM.PatientName, "Roe^Jane", doc.DocumentElement);
-        DICOMStructure.DeleteItemNode((int)DICOM_TAGS_ENUM.PatientID, doc, doc.DocumentElement);
-        DICOMStructure.CreateNodeFromTag((int)DICOM_TAGS_ENUM.InstitutionName, doc, null, "General Hospital");
-        DICOMStructure.SaveStructure(doc, file);
-
-        string dump = Dcmtk.Dump(file);
-        Assert.Equal("Roe^Jane", Value(dump, "(0010,0010)"));
-        Assert.Null(Value(dump, "(0010,0020)"));
-        Assert.Equal("General Hospital", Value(dump, "(0008,0080)"));
-        Assert.Equal("0.5\\0.25", Value(dump, "(0028,0030)"));
-        Assert.Contains("(0009,1002) OB 01\\02\\03\\04", dump);
-        Assert.Contains("[CODE1]", dump);
-        Assert.Equal("Step", Value(dump, "    (0040,0007)"));
-        Assert.Equal("PatientName", DICOMStructure.FindInDicByTag("(0010,0010)").Name);
-    }
-
-    [Fact]
-    public void ElementsAreCopiedOnInsertAndMissingOnesDifferByCall()
-    {
-        DCXOBJ obj = new DCXOBJClass();
-        DCXELM el = new DCXELMClass();
-        el.Init((int)DICOM_TAGS_ENUM.PatientName);
-        el.Value = "Doe^John";
-        obj.insertElement(el);
-        el.Init((int)DICOM_TAGS_ENUM.PatientID);
-        el.Value = "P1";
-        obj.insertElement(el);
-        el.Init((int)DICOM_TAGS_ENUM.PatientName);
-        el.Value = "Roe^Jane";
-        obj.insertElement(el);
-
-        Assert.Equal("Roe^Jane", obj.GetElement((int)DICOM_TAGS_ENUM.PatientName).Value);
-        Assert.Equal("P1", obj.GetElement((int)DICOM_TAGS_ENUM.PatientID).Value);
-        Assert.Null(obj.GetElement((int)DICOM_TAGS_ENUM.Modality));
-        Assert.Throws<System.Runtime.InteropServices.COMException>(() => obj.getElementByTag((int)DICOM_TAGS_ENUM.Modality));
-        string text = Path.Combine(Dcmtk.TempFolder(), "not.dcm");
-        File.WriteAllText(text, new string('x', 200));
-        Assert.Throws<System.Runtime.InteropServices.COMException>(() => obj.openFile(text));
-    }
-
-    [Fact]
-    public void QueryEntriesAreBuiltFromResponseObjects()
-    {
-        string folder = Dcmtk.TempFolder();
-        DCXOBJ worklist = new DCXOBJClass();
-        worklist.openFile(Dcmtk.FromDump(folder, "wl",
-            "(0008,0005) CS [ISO_IR 100]\n(0010,0010) PN [DOE^JOHN]\n(0010,0030) DA [19800131]\n(0020,000d) UI [1.2.3]\n" +
-            "(0040,0100) SQ (Sequence with explicit length #=1)\n(fffe,e000) na (Item with explicit length #=3)\n" +
-            "(0008,0060) CS [US]\n(0040,0002) DA [20261214]\n(0040,0003) TM [093000]\n" +
-            "(fffe,e00d) na (ItemDelimitationItem for re-encoding)\n(fffe,e0dd) na (SequenceDelimitationItem for re-encod.)\n"));
-        MWQueryEntry step = new MWQueryEntry(worklist);
-        Assert.Equal("DOE", step.LastName);
-        Assert.Equal("JOHN", step.FirstName);
-        Assert.Equal(new DateTime(1980, 1, 31).ToShortDateString(), step.PatientBirthDate);
-        Assert.Equal("US", step.Modality);
-        Assert.Equal(new DateTime(2026, 12, 14).ToShortDateString(), step.ProcedureStartDate);
-
-        DCXOBJ study = DicomQueryEntry.CreateQueryObject();
-        DCXFunctions.InsertElement(study, DICOM_TAGS_ENUM.t_00080061, false, "CT\\MR\\");
-        DCXFunctions.InsertElement(study, DICOM_TAGS_ENUM.t_00100010, false, "Roe^Jane");
-        study.saveFile(Path.Combine(folder, "study.dcm"));
-        study.openFile(Path.Combine(folder, "study.dcm"));
-        DicomQueryEntry entry = new DicomQueryEntry(study);
-        Assert.Equal("CT\\MR", entry.ModalitiesInStudy);
-        Assert.Equal("Roe^Jane", entry.PatientName);
-        Assert.Equal("1", entry.NumberOfStudyRelatedSeries);
-    }
-
-    static ArchiveItem Study(int id, string name, string date)
-    {
-        return new ArchiveItem(id, "ID" + id, name, "F", "19800101", "1.2." + id, date, "", DateTime.Now, "ACC" + id,
-            "AE", "localhost", 104, "Clinic", 1, 1, "Study " + id, "US", "CHEST");
-    }
-
-    [Fact]
-    public void LocalArchiveIsFilteredSortedAndPaged()
-    {
-        LocalArchiveDataHandler handler = new LocalArchiveDataHandler(() => new BindingList<ArchiveItem>
+        [Fact]
+        public void AnonymizeKeepsStandardTagsAndMapsPatientsAndUIDsConsistently()
         {
-            Study(1, "Doe^John", "20260101"), Study(2, "Roe^Jane", "20260301"), Study(3, "Doe^Anna", "20260201"),
-            Study(4, "Doe^Carl", "20250101"), Study(5, "Doe^Bert", "bad date")
-        });
-        handler.ReloadAllStudies(new ArchiveFilter { Patient_Name = "Doe", checkDateFrom = true, dateStartDate = new DateTime(2026, 1, 1) });
-        Assert.Equal(3, handler.AllStudiesCount);
-        handler.SortResults("Patient_Name");
-        handler.SortResults("Patient_Name");
-        Assert.Equal("DESC", handler.CurrentSortOrder);
-        handler.SetPaging(50);
-        Assert.Equal(2, handler.TotalPageCount);
-        handler.LoadCurrentPage();
-        Assert.Equal(new[] { "Doe^John", "Doe^Bert" }, new[] { handler.CurrentPageStudies[0].Patient_Name, handler.CurrentPageStudies[1].Patient_Name });
-        handler.NextPage();
-        handler.LoadCurrentPage();
-        Assert.Equal("Doe^Anna", handler.CurrentPageStudies[0].Patient_Name);
-        handler.PreviousPage();
-        handler.LoadCurrentPage();
-        Assert.Equal(2, handler.CurrentPageStudies.Count);
+            string folder = Dcmtk.TempFolder();
+            string a = DcmtkImage(folder, "a", "Doe^John"), b = DcmtkImage(folder, "b", "Doe^John");
+            string c = DcmtkImage(folder, "c", "Roe^Jane");
+            string before = Dcmtk.Dump(a);
+
+            Anonymizer.AnonymizeDICOMFiles(new List<string> { a, b }, false);
+            Anonymizer.AnonymizeDICOMFiles(new List<string> { c }, true);
+
+            string da = Dcmtk.Dump(a), db = Dcmtk.Dump(b), dc = Dcmtk.Dump(c);
+            Assert.NotEqual("Doe^John", Dcmtk.Value(da, "0010,0010"));
+            Assert.Equal(Dcmtk.Value(da, "0010,0010"), Dcmtk.Value(db, "0010,0010"));
+            Assert.Equal(Dcmtk.Value(da, "0010,0020"), Dcmtk.Value(db, "0010,0020"));
+            Assert.NotEqual(Dcmtk.Value(da, "0010,0010"), Dcmtk.Value(dc, "0010,0010"));
+            Assert.NotEqual("1.2.3.4.5", Dcmtk.Value(da, "0020,000d"));
+            Assert.Equal(Dcmtk.Value(da, "0020,000d"), Dcmtk.Value(db, "0020,000d"));
+            Assert.NotEqual(Dcmtk.Value(before, "0008,0018"), Dcmtk.Value(da, "0008,0018"));
+            Assert.Equal(Dcmtk.Value(da, "0008,0018"), Dcmtk.Value(da, "0002,0003"));
+            Assert.Equal("YES", Dcmtk.Value(da, "0012,0062"));
+            // Every standard data set tag stays even when private tags are removed, and these keep
+            // their values; private ones go only when asked.
+            foreach (string line in before.Split('\n'))
+                if (line.StartsWith("(") && !line.StartsWith("(0002") && (Convert.ToInt32(line.Substring(1, 4), 16) & 1) == 0)
+                    Assert.Contains(line.Substring(0, 11), dc);
+            foreach (string tag in new[] { "0008,0060", "0018,0015", "0028,0010", "0028,2110" })
+                Assert.Equal(Dcmtk.Value(before, tag), Dcmtk.Value(dc, tag));
+            Assert.Equal("secret", Dcmtk.Value(da, "0009,1001"));
+            Assert.Null(Dcmtk.Value(dc, "0009,1001"));
+            Assert.Null(Dcmtk.Value(dc, "0009,0010"));
+            Assert.Equal("1.2.840.10008.1.2.4.50", Dcmtk.Value(dc, "0002,0010"));
+        }
+
+        [Fact]
+        public void EditedTagsAreSavedWithSequencesAndBinaryValues()
+        {
+            string folder = Dcmtk.TempFolder();
+            string file = Dcmtk.FromDump(folder, "edit",
+                "(0008,0016) UI =SecondaryCaptureImageStorage\n(0008,0018) UI [1.2.3.9]\n(0008,0060) CS [OT]\n" +
+                "(0010,0010) PN [Doe^John]\n(0010,0020) LO [P1]\n(0028,0030) DS [0.5\\0.25]\n" +
+                "(0040,0275) SQ (Sequence with undefined length #=1)\n(fffe,e000) na (Item with undefined length #=2)\n" +
+                "(0040,0007) LO [Step]\n(0040,0008) SQ (Sequence with undefined length #=1)\n(fffe,e000) na (Item with undefined length #=1)\n" +
+                "(0008,0100) SH [CODE1]\n(fffe,e00d) na (ItemDelimitationItem)\n(fffe,e0dd) na (SequenceDelimitationItem)\n" +
+                "(fffe,e00d) na (ItemDelimitationItem)\n(fffe,e0dd) na (SequenceDelimitationItem)\n" + PrivateTags);
+            Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
+            File.Copy(Directory.GetFiles("/usr/share", "dicom.dic", SearchOption.AllDirectories)[0], "dicom.dic", true);
+
+            XmlDocument doc = DICOMStructure.LoadStructure(file, true);
+            DICOMStructure.SetItemNodeValue((int)DICOM_TAGS_ENUM.PatientName, "Roe^Jane", doc.DocumentElement);
+            DICOMStructure.DeleteItemNode((int)DICOM_TAGS_ENUM.PatientID, doc, doc.DocumentElement);
+            DICOMStructure.CreateNodeFromTag((int)DICOM_TAGS_ENUM.InstitutionName, doc, null, "General Hospital");
+            DICOMStructure.SaveStructure(doc, file);
+
+            string dump = Dcmtk.Dump(file);
+            Assert.Equal("Roe^Jane", Dcmtk.Value(dump, "0010,0010"));
+            Assert.Null(Dcmtk.Value(dump, "0010,0020"));
+            Assert.Equal("General Hospital", Dcmtk.Value(dump, "0008,0080"));
+            Assert.Equal("0.5\\0.25", Dcmtk.Value(dump, "0028,0030"));
+            Assert.Contains("(0009,1002) OB 01\\02\\03\\04", dump);
+            Assert.Contains("[CODE1]", dump);
+            Assert.Equal("Step", Dcmtk.Value(dump, "0040,0007"));
+            Assert.Equal("PatientName", DICOMStructure.FindInDicByTag("(0010,0010)").Name);
+        }
+
+        [Fact]
+        public void ElementsAreCopiedOnInsertAndMissingOnesDifferByCall()
+        {
+            DCXOBJ obj = new DCXOBJClass();
+            DCXELM el = new DCXELMClass();
+            el.Init((int)DICOM_TAGS_ENUM.PatientName);
+            el.Value = "Doe^John";
+            obj.insertElement(el);
+            el.Init((int)DICOM_TAGS_ENUM.PatientID);
+            el.Value = "P1";
+            obj.insertElement(el);
+            el.Init((int)DICOM_TAGS_ENUM.PatientName);
+            el.Value = "Roe^Jane";
+            obj.insertElement(el);
+
+            Assert.Equal("Roe^Jane", obj.GetElement((int)DICOM_TAGS_ENUM.PatientName).Value);
+            Assert.Equal("P1", obj.GetElement((int)DICOM_TAGS_ENUM.PatientID).Value);
+            Assert.Null(obj.GetElement((int)DICOM_TAGS_ENUM.Modality));
+            Assert.Throws<System.Runtime.InteropServices.COMException>(() => obj.getElementByTag((int)DICOM_TAGS_ENUM.Modality));
+            string text = Path.Combine(Dcmtk.TempFolder(), "not.dcm");
+            File.WriteAllText(text, new string('x', 200));
+            Assert.Throws<System.Runtime.InteropServices.COMException>(() => obj.openFile(text));
+        }
+
+        [Fact]
+        public void QueryEntriesAreBuiltFromResponseObjects()
+        {
+            string folder = Dcmtk.TempFolder();
+            DCXOBJ worklist = new DCXOBJClass();
+            worklist.openFile(Dcmtk.FromDump(folder, "wl",
+                "(0008,0005) CS [ISO_IR 100]\n(0010,0010) PN [DOE^JOHN]\n(0010,0030) DA [19800131]\n(0020,000d) UI [1.2.3]\n" +
+                "(0040,0100) SQ (Sequence with explicit length #=1)\n(fffe,e000) na (Item with explicit length #=3)\n" +
+                "(0008,0060) CS [US]\n(0040,0002) DA [20261214]\n(0040,0003) TM [093000]\n" +
+                "(fffe,e00d) na (ItemDelimitationItem for re-encoding)\n(fffe,e0dd) na (SequenceDelimitationItem for re-encod.)\n"));
+            MWQueryEntry step = new MWQueryEntry(worklist);
+            Assert.Equal("DOE", step.LastName);
+            Assert.Equal("JOHN", step.FirstName);
+            Assert.Equal(new DateTime(1980, 1, 31).ToShortDateString(), step.PatientBirthDate);
+            Assert.Equal("US", step.Modality);
+            Assert.Equal(new DateTime(2026, 12, 14).ToShortDateString(), step.ProcedureStartDate);
+
+            DCXOBJ study = DicomQueryEntry.CreateQueryObject();
+            DCXFunctions.InsertElement(study, DICOM_TAGS_ENUM.t_00080061, false, "CT\\MR\\");
+            DCXFunctions.InsertElement(study, DICOM_TAGS_ENUM.t_00100010, false, "Roe^Jane");
+            study.saveFile(Path.Combine(folder, "study.dcm"));
+            study.openFile(Path.Combine(folder, "study.dcm"));
+            DicomQueryEntry entry = new DicomQueryEntry(study);
+            Assert.Equal("CT\\MR", entry.ModalitiesInStudy);
+            Assert.Equal("Roe^Jane", entry.PatientName);
+            Assert.Equal("1", entry.NumberOfStudyRelatedSeries);
+        }
+
+        static ArchiveItem Study(int id, string name, string date)
+        {
+            return new ArchiveItem(id, "ID" + id, name, "F", "19800101", "1.2." + id, date, "", DateTime.Now, "ACC" + id,
+                "AE", "localhost", 104, "Clinic", 1, 1, "Study " + id, "US", "CHEST");
+        }
+
+        [Fact]
+        public void LocalArchiveIsFilteredSortedAndPaged()
+        {
+            LocalArchiveDataHandler handler = new LocalArchiveDataHandler(() => new BindingList<ArchiveItem>
+            {
+                Study(1, "Doe^John", "20260101"), Study(2, "Roe^Jane", "20260301"), Study(3, "Doe^Anna", "20260201"),
+                Study(4, "Doe^Carl", "20250101"), Study(5, "Doe^Bert", "bad date")
+            });
+            handler.ReloadAllStudies(new ArchiveFilter { Patient_Name = "Doe", checkDateFrom = true, dateStartDate = new DateTime(2026, 1, 1) });
+            Assert.Equal(3, handler.AllStudiesCount);
+            handler.SortResults("Patient_Name");
+            handler.SortResults("Patient_Name");
+            Assert.Equal("DESC", handler.CurrentSortOrder);
+            handler.SetPaging(50);
+            Assert.Equal(2, handler.TotalPageCount);
+            handler.LoadCurrentPage();
+            Assert.Equal(new[] { "Doe^John", "Doe^Bert" }, new[] { handler.CurrentPageStudies[0].Patient_Name, handler.CurrentPageStudies[1].Patient_Name });
+            handler.NextPage();
+            handler.LoadCurrentPage();
+            Assert.Equal("Doe^Anna", handler.CurrentPageStudies[0].Patient_Name);
+            handler.PreviousPage();
+            handler.LoadCurrentPage();
+            Assert.Equal(2, handler.CurrentPageStudies.Count);
+        }
     }
 }

@@ -1,45 +1,62 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Xunit;
 
-/// <summary>
-/// Runs dcmtk's tools, so files made and read by the stand-in are checked against another
-/// implementation, and makes temporary folders.
-/// </summary>
-static class Dcmtk
+namespace DICOMCommon.Tests
 {
-    public static string Run(string tool, string args)
+    /// <summary>
+    /// Runs dcmtk's tools, so files made and read by the stand-in are checked against another
+    /// implementation, and makes temporary folders.
+    /// </summary>
+    static class Dcmtk
     {
-        ProcessStartInfo psi = new ProcessStartInfo(tool, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-        using (Process p = Process.Start(psi))
+        /// <summary>Runs the tool and fails on a non-zero exit or an error line; gives its output.</summary>
+        public static string Run(string tool, params string[] args)
         {
-            string output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
-            p.WaitForExit();
-            if (p.ExitCode != 0 || output.Contains("E: "))
-                throw new Exception(tool + " " + args + " failed:\n" + output);
-            return output;
+            ProcessStartInfo info = new ProcessStartInfo(tool, string.Join(" ", args.Select(a => "\"" + a + "\"")));
+            info.UseShellExecute = false;
+            info.RedirectStandardOutput = true;
+            info.RedirectStandardError = true;
+            using (Process p = Process.Start(info))
+            {
+                var errors = p.StandardError.ReadToEndAsync();
+                string output = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                Assert.True(p.ExitCode == 0 && !errors.Result.Contains("E: "), tool + ": " + errors.Result);
+                return output;
+            }
         }
-    }
 
-    /// <summary>dcmdump's text of the file; throws when dcmdump finds an error.</summary>
-    public static string Dump(string path)
-    {
-        return Run("dcmdump", "-q +L \"" + path + "\"");
-    }
+        /// <summary>The whole file, UIDs as numbers, long values in full.</summary>
+        public static string Dump(string path)
+        {
+            return Run("dcmdump", "-Un", "+L", path);
+        }
 
-    /// <summary>A DICOM file made by dump2dcm from dcmdump-style lines.</summary>
-    public static string FromDump(string folder, string name, string dump)
-    {
-        string txt = Path.Combine(folder, name + ".txt"), dcm = Path.Combine(folder, name);
-        File.WriteAllText(txt, dump);
-        Run("dump2dcm", "-q +te \"" + txt + "\" \"" + dcm + "\"");
-        return dcm;
-    }
+        /// <summary>The value of the first element of the tag ("gggg,eeee", lower case), or null.</summary>
+        public static string Value(string dump, string tag)
+        {
+            Match m = Regex.Match(dump, @"^\s*\(" + tag + @"\) \w\w (?:\[([^\]]*)\]|=(\S+)|(\d+))", RegexOptions.Multiline);
+            return !m.Success ? null : m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Success ? m.Groups[2].Value : m.Groups[3].Value;
+        }
 
-    public static string TempFolder()
-    {
-        string folder = Path.Combine(Path.GetTempPath(), "dcmtest-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        return folder;
+        /// <summary>A DICOM file made by dump2dcm from dcmdump-style lines.</summary>
+        public static string FromDump(string folder, string name, string dump)
+        {
+            string txt = Path.Combine(folder, name + ".txt"), dcm = Path.Combine(folder, name);
+            File.WriteAllText(txt, dump);
+            Run("dump2dcm", "-q", "+te", txt, dcm);
+            return dcm;
+        }
+
+        public static string TempFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "dcmtest-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
     }
 }

@@ -4,95 +4,98 @@ using System.Threading;
 using DICOMCommon;
 using Xunit;
 
-/// <summary>
-/// Jobs a host runs around the conversions: acquiring through an external program, start-up and
-/// clean-up. run.sh points HOME at a temporary folder, so the user's folders are the test's.
-/// </summary>
-public class HostTests
+namespace DICOMCommon.Tests
 {
-    static readonly string Home = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-
-    [Fact]
-    public void ExternalProgramImagesAreCollected()
+    /// <summary>
+    /// Jobs a host runs around the conversions: acquiring through an external program, start-up and
+    /// clean-up. run.sh points HOME at a temporary folder, so the user's folders are the test's.
+    /// </summary>
+    public class HostTests
     {
-        string folder = Dcmtk.TempFolder(), shared = Path.Combine(folder, "shared"), output = Path.Combine(folder, "out");
-        string template = Path.Combine(folder, "exap.xml"), program = Path.Combine(folder, "capture.sh");
-        File.WriteAllText(template, "<Patient Name=\"$PatientName$\" ID=\"$PatientID$\"/>");
-        // Stands in for the capture program: it copies the exchange file to an image in its folder.
-        File.WriteAllText(program, "#!/bin/sh\ncp \"$1\" \"$(dirname \"$1\")/image1.jpg\"\n");
-        Dcmtk.Run("chmod", "+x \"" + program + "\"");
-        ProcedureInfo procedure = new ProcedureInfo();
-        procedure.PatientInfo.Patient_Name = "Doe^John";
-        procedure.PatientInfo.Patient_ID = "P1";
-        bool? hasImages = null;
-        EXAPAcquisition acquisition = new EXAPAcquisition(template)
+        static readonly string Home = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+
+        [Fact]
+        public void ExternalProgramImagesAreCollected()
         {
-            PathToExternalExecutable = program, InputFolder = shared, OutputFolder = output,
-            InputPatientInfo = procedure, OnAcquisitionProcessEndHandler = has => hasImages = has
-        };
+            string folder = Dcmtk.TempFolder(), shared = Path.Combine(folder, "shared"), output = Path.Combine(folder, "out");
+            string template = Path.Combine(folder, "exap.xml"), program = Path.Combine(folder, "capture.sh");
+            File.WriteAllText(template, "<Patient Name=\"$PatientName$\" ID=\"$PatientID$\"/>");
+            // Stands in for the capture program: it copies the exchange file to an image in its folder.
+            File.WriteAllText(program, "#!/bin/sh\ncp \"$1\" \"$(dirname \"$1\")/image1.jpg\"\n");
+            Dcmtk.Run("chmod", "+x", program);
+            ProcedureInfo procedure = new ProcedureInfo();
+            procedure.PatientInfo.Patient_Name = "Doe^John";
+            procedure.PatientInfo.Patient_ID = "P1";
+            bool? hasImages = null;
+            EXAPAcquisition acquisition = new EXAPAcquisition(template)
+            {
+                PathToExternalExecutable = program, InputFolder = shared, OutputFolder = output,
+                InputPatientInfo = procedure, OnAcquisitionProcessEndHandler = has => hasImages = has
+            };
 
-        acquisition.StartAcquisitionProcess();
-        Assert.True(hasImages);
-        Assert.Equal("<Patient Name=\"Doe^John\" ID=\"P1\"/>", File.ReadAllText(Path.Combine(output, "image1.jpg")));
-        Assert.Empty(Directory.GetFiles(shared));
+            acquisition.StartAcquisitionProcess();
+            Assert.True(hasImages);
+            Assert.Equal("<Patient Name=\"Doe^John\" ID=\"P1\"/>", File.ReadAllText(Path.Combine(output, "image1.jpg")));
+            Assert.Empty(Directory.GetFiles(shared));
 
-        File.WriteAllText(program, "#!/bin/sh\n");
-        acquisition.StartAcquisitionProcess();
-        Assert.False(hasImages);
-        Assert.Empty(Directory.GetFiles(shared));
-    }
+            File.WriteAllText(program, "#!/bin/sh\n");
+            acquisition.StartAcquisitionProcess();
+            Assert.False(hasImages);
+            Assert.Empty(Directory.GetFiles(shared));
+        }
 
-    [Fact]
-    public void StartUpCopiesDataOnceAndCleanUpEmptiesTheWorkFolders()
-    {
-        Assert.StartsWith(Path.GetTempPath(), Home + "/");
-        Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
-        string product = "Test" + Guid.NewGuid().ToString("N");
-        GlobalObjects.OnStart(product, product);
-        string presets = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), product, "ContrastPresets.xml");
-        Assert.True(File.Exists(GlobalObjects.DBPath));
-        Assert.True(Directory.Exists(GlobalObjects.PathToLogs));
-        File.WriteAllText(presets, "edited");
-        GlobalObjects.OnStart(product, product);
-        Assert.Equal("edited", File.ReadAllText(presets));
-        Directory.Delete(Path.GetDirectoryName(presets), true);
-        Directory.Delete(Path.GetDirectoryName(GlobalObjects.DBPath), true);
+        [Fact]
+        public void StartUpCopiesDataOnceAndCleanUpEmptiesTheWorkFolders()
+        {
+            Assert.StartsWith(Path.GetTempPath(), Home + "/");
+            Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
+            string product = "Test" + Guid.NewGuid().ToString("N");
+            GlobalObjects.OnStart(product, product);
+            string presets = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), product, "ContrastPresets.xml");
+            Assert.True(File.Exists(GlobalObjects.DBPath));
+            Assert.True(Directory.Exists(GlobalObjects.PathToLogs));
+            File.WriteAllText(presets, "edited");
+            GlobalObjects.OnStart(product, product);
+            Assert.Equal("edited", File.ReadAllText(presets));
+            Directory.Delete(Path.GetDirectoryName(presets), true);
+            Directory.Delete(Path.GetDirectoryName(GlobalObjects.DBPath), true);
 
-        string taken = Path.Combine(Home, "MODALIZERPLUS", "TAKEN_IMAGES", "old"), edited = Path.Combine(Home, "MODALIZERPLUS", "EDITED", "sub");
-        Directory.CreateDirectory(taken);
-        Directory.CreateDirectory(edited);
-        File.WriteAllText(Path.Combine(taken, "a.jpg"), "");
-        File.WriteAllText(Path.Combine(edited, "b.txt"), "");
-        GlobalObjects.DeleteOldTakenImages();
-        Assert.False(Directory.Exists(taken));
-        Assert.Empty(Directory.GetFiles(edited));
+            string taken = Path.Combine(Home, "MODALIZERPLUS", "TAKEN_IMAGES", "old"), edited = Path.Combine(Home, "MODALIZERPLUS", "EDITED", "sub");
+            Directory.CreateDirectory(taken);
+            Directory.CreateDirectory(edited);
+            File.WriteAllText(Path.Combine(taken, "a.jpg"), "");
+            File.WriteAllText(Path.Combine(edited, "b.txt"), "");
+            GlobalObjects.DeleteOldTakenImages();
+            Assert.False(Directory.Exists(taken));
+            Assert.Empty(Directory.GetFiles(edited));
 
-        string current = Path.Combine(Home, "MODALIZERPLUS", "TAKEN_IMAGES", "current");
-        Directory.CreateDirectory(current);
-        File.WriteAllText(Path.Combine(edited, "c.txt"), "");
-        GlobalObjects.TakenImageFolders.Add(current);
-        GlobalObjects.Finishing();
-        Assert.False(Directory.Exists(current));
-        Assert.False(Directory.Exists(edited));
-        Assert.True(Directory.Exists(Path.GetDirectoryName(edited)));
-    }
+            string current = Path.Combine(Home, "MODALIZERPLUS", "TAKEN_IMAGES", "current");
+            Directory.CreateDirectory(current);
+            File.WriteAllText(Path.Combine(edited, "c.txt"), "");
+            GlobalObjects.TakenImageFolders.Add(current);
+            GlobalObjects.Finishing();
+            Assert.False(Directory.Exists(current));
+            Assert.False(Directory.Exists(edited));
+            Assert.True(Directory.Exists(Path.GetDirectoryName(edited)));
+        }
 
-    [Fact]
-    public void TasksRunTheirContinuationsAndAbortWhenLate()
-    {
-        // The action waits until its continuation is attached: one attached after the action
-        // ended is never run.
-        ManualResetEvent attached = new ManualResetEvent(false), done = new ManualResetEvent(false);
-        string order = "";
-        Task.Factory.StartNew(() => { attached.WaitOne(); order += "action,"; }).ContinueWith(t => { order += "continuation"; done.Set(); });
-        attached.Set();
-        Assert.True(done.WaitOne(5000));
-        Assert.Equal("action,continuation", order);
+        [Fact]
+        public void TasksRunTheirContinuationsAndAbortWhenLate()
+        {
+            // The action waits until its continuation is attached: one attached after the action
+            // ended is never run.
+            ManualResetEvent attached = new ManualResetEvent(false), done = new ManualResetEvent(false);
+            string order = "";
+            Task.Factory.StartNew(() => { attached.WaitOne(); order += "action,"; }).ContinueWith(t => { order += "continuation"; done.Set(); });
+            attached.Set();
+            Assert.True(done.WaitOne(5000));
+            Assert.Equal("action,continuation", order);
 
-        bool finished = false;
-        Task slow = Task.Factory.StartNew(() => { Thread.Sleep(10000); finished = true; });
-        slow.Abort(100);
-        Thread.Sleep(200);
-        Assert.False(finished);
+            bool finished = false;
+            Task slow = Task.Factory.StartNew(() => { Thread.Sleep(10000); finished = true; });
+            slow.Abort(100);
+            Thread.Sleep(200);
+            Assert.False(finished);
+        }
     }
 }

@@ -72,7 +72,7 @@ namespace DICOMCommon.Tests
                 Assert.Equal("", Echo.SendEcho(Log, Local, "TLSSCP", Host, 11113, 5, true, security, SecurityType.StorageClient));
 
                 security.SetClientSecurity(SecurityType.StorageClient, "TLSSCP", Host, "11113", "dicomcommon-test-client",
-                    (int)DCXSEC_VERIFICATION_METHOD.DCXSEC_VM_Thumbprint, "00" + thumbprint.Substring(2), StoreLocation.CurrentUser);
+                    (int)DCXSEC_VERIFICATION_METHOD.DCXSEC_VM_Thumbprint, (thumbprint[0] == '0' ? "1" : "0") + thumbprint.Substring(1), StoreLocation.CurrentUser);
                 Assert.StartsWith("Echo failed", Echo.SendEcho(Log, Local, "TLSSCP", Host, 11113, 5, true, security, SecurityType.StorageClient));
             }
             finally
