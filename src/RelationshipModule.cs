@@ -43,10 +43,7 @@ namespace DICOMCommon
             DCXOBJIterator items = new DCXOBJIteratorClass();
             foreach (RelationshipSeries series in _Series)
                 items.Insert(series.GetMyDICOM());
-            DCXELM el = new DCXELMClass();
-            el.Init((int)_SequenceTag);
-            el.Value = items;
-            output.insertElement(el);
+            DCXFunctions.InsertElement(output, _SequenceTag, items);
             InsertAdditionalModuleLevelTags(output);
         }
     }
@@ -77,10 +74,7 @@ namespace DICOMCommon
             DCXOBJIterator instances = new DCXOBJIteratorClass();
             foreach (RelationshipSOPInstance instance in Instances)
                 instances.Insert(instance.GetMyDICOM());
-            DCXELM el = new DCXELMClass();
-            el.Init((int)MySequenceTag);
-            el.Value = instances;
-            item.insertElement(el);
+            DCXFunctions.InsertElement(item, MySequenceTag, instances);
             InsertAdditionalSeriesLevelTags(item);
             return item;
         }
