@@ -179,6 +179,7 @@ namespace DICOMCommon
             DCXFunctions.InsertElement(retOBJ, DICOM_TAGS_ENUM.t_00080050, false, "");	//insert study return key
             DCXFunctions.InsertElement(retOBJ, DICOM_TAGS_ENUM.t_00080061, false, "");	//insert study return key
             DCXFunctions.InsertElement(retOBJ, DICOM_TAGS_ENUM.t_0020000D, false, "");	//insert study return key
+            DCXFunctions.InsertElement(retOBJ, DICOM_TAGS_ENUM.t_00081030, false, "");	//insert study return key
             DCXFunctions.InsertElement(retOBJ, DICOM_TAGS_ENUM.t_00080090, false, "");	//insert study return key
             DCXFunctions.InsertElement(retOBJ, DICOM_TAGS_ENUM.t_00201206, false, "");	//insert study return key
             DCXFunctions.InsertElement(retOBJ, DICOM_TAGS_ENUM.t_00201208, false, "");	//insert study return key

@@ -66,12 +66,15 @@ namespace DICOMCommon.Tests
             {
                 string thumbprint = new X509Certificate2(Path.Combine(Peers, "server.pem")).Thumbprint;
                 DicomSecurity security = new DicomSecurity();
-                security.SetClientSecurity(SecurityType.StorageClient, "TLSSCP", Host, "11113", "dicomcommon-test-client",
+                security.SetClientSecurity(SecurityType.StorageClient, "TLSSCP", Host, "11113", "CN=dicomcommon-test-client",
                     (int)DCXSEC_VERIFICATION_METHOD.DCXSEC_VM_Thumbprint, thumbprint.ToLowerInvariant(), StoreLocation.CurrentUser);
 
                 Assert.Equal("", Echo.SendEcho(Log, Local, "TLSSCP", Host, 11113, 5, true, security, SecurityType.StorageClient));
+                // The listener's settings name its certificate by thumbprint.
+                security.SetListenerSecurity(client.Thumbprint, (int)DCXSEC_VERIFICATION_METHOD.DCXSEC_VM_Thumbprint, thumbprint, false, StoreLocation.CurrentUser);
+                Assert.Equal("", Echo.SendEcho(Log, Local, "TLSSCP", Host, 11113, 5, true, security, SecurityType.Listener));
 
-                security.SetClientSecurity(SecurityType.StorageClient, "TLSSCP", Host, "11113", "dicomcommon-test-client",
+                security.SetClientSecurity(SecurityType.StorageClient, "TLSSCP", Host, "11113", "CN=dicomcommon-test-client",
                     (int)DCXSEC_VERIFICATION_METHOD.DCXSEC_VM_Thumbprint, (thumbprint[0] == '0' ? "1" : "0") + thumbprint.Substring(1), StoreLocation.CurrentUser);
                 Assert.StartsWith("Echo failed", Echo.SendEcho(Log, Local, "TLSSCP", Host, 11113, 5, true, security, SecurityType.StorageClient));
             }
@@ -148,6 +151,7 @@ namespace DICOMCommon.Tests
             Assert.Equal("SMITH^ANNA", anna.PatientName);
             Assert.Equal("1.2.826.0.1.3680043.9.7002.1", anna.StudyUID);
             Assert.Equal("20230315", anna.StudyDate);
+            Assert.Equal("Knee", anna.StudyDescription);
 
             entries.Clear();
             DICOMQuery canceled = new DICOMQuery("", "", "", "", false);

@@ -330,7 +330,8 @@ namespace rzdcxLib
                 DCXAPP.Log(LOG_LEVEL.LOG_LEVEL_INFO, "Association with " + _Peer + " accepted (" + (_Explicit ? "explicit" : "implicit") + " VR)");
             }
 
-            /// <summary>Wraps the socket in TLS 1.2 with the own certificate from the store.</summary>
+            /// <summary>Wraps the socket in TLS 1.2 with the own certificate from the store, named by
+            /// its subject name (as SubjectName.Name gives it) or its thumbprint.</summary>
             Stream Secure(NetworkStream net, string host)
             {
                 X509CertificateCollection own = new X509CertificateCollection();
@@ -338,8 +339,8 @@ namespace rzdcxLib
                 {
                     X509Store store = new X509Store(StoreName.My, _Security.CertStore == DCXSEC_CERT_STORE.DCXSEC_CST_LocalMachine ? StoreLocation.LocalMachine : StoreLocation.CurrentUser);
                     store.Open(OpenFlags.ReadOnly);
-                    X509Certificate2 cert = store.Certificates.Find(X509FindType.FindBySubjectName, _Security.CertSubjectName, false)
-                        .Cast<X509Certificate2>().FirstOrDefault(c => c.HasPrivateKey);
+                    X509Certificate2 cert = store.Certificates.Cast<X509Certificate2>().FirstOrDefault(c => c.HasPrivateKey &&
+                        (c.SubjectName.Name == _Security.CertSubjectName || string.Equals(c.Thumbprint, _Security.CertSubjectName, StringComparison.OrdinalIgnoreCase)));
                     store.Close();
                     if (cert == null)
                         throw new COMException("No certificate with a private key for \"" + _Security.CertSubjectName + "\" in the store");
