@@ -95,7 +95,7 @@ namespace DICOMCommon
             // File meta elements come first, are marked IsMeta and are never read as Unicode. They
             // take the lowest IDs.
             if (obj.FileMetaInfoExists)
-                LoadFromIterator(obj.FileMetaInfo.iterator(), doc, elDoc, ForEdit, true, false);
+                LoadFromIterator(obj.FileMetaInfo.iterator(), doc, elDoc, ForEdit, false, true);
             rzdcxLib.DCXELMIterator it = obj.iterator();
             // The flag is stored on the root so that SaveStructure writes strings back with the
             // same encoding choice.
@@ -127,7 +127,7 @@ namespace DICOMCommon
         /// Returns the element value as text. FilePath is set only when an OB/OW value was written
         /// to a file. Any exception gives an empty string.
         /// </summary>
-        static string ExtractValue(rzdcxLib.DCXELM el, bool ForEdit, bool IsMeta, bool UseUnicode, out string FilePath)
+        static string ExtractValue(rzdcxLib.DCXELM el, bool ForEdit, bool IsMeta, bool IsTopLevel, bool UseUnicode, out string FilePath)
         {
             string sRetVal = "";
             FilePath = "";
@@ -198,9 +198,9 @@ namespace DICOMCommon
                     else
                     {
                         sRetVal = el.Value != null ? el.Value.ToString() : "";
-                        // Meta elements, pixel data and encapsulated documents are never written
-                        // out. SaveStructure keeps the last two from the file itself.
-                        if (!IsMeta && el.Tag != (int)rzdcxLib.DICOM_TAGS_ENUM.PixelData && el.Tag != (int)rzdcxLib.DICOM_TAGS_ENUM.EncapsulatedDocument)
+                        // Meta elements, and top-level pixel data and encapsulated documents, are
+                        // never written out. SaveStructure keeps the last two from the file itself.
+                        if (!IsMeta && !(IsTopLevel && (el.Tag == (int)rzdcxLib.DICOM_TAGS_ENUM.PixelData || el.Tag == (int)rzdcxLib.DICOM_TAGS_ENUM.EncapsulatedDocument)))
                         {
                             if (el.ValueRepresentation == rzdcxLib.VR_CODE.VR_CODE_OB ||
                                 el.ValueRepresentation == rzdcxLib.VR_CODE.VR_CODE_OW)
@@ -213,10 +213,10 @@ namespace DICOMCommon
                                     BinaryFolder = Path.Combine(EditedFolder, DateTime.Now.ToString("yyyyMMddhhmmssttt"));
                                     if (!Directory.Exists(BinaryFolder))
                                         Directory.CreateDirectory(BinaryFolder);
-                                    // NodeId has not yet moved on for this element, so the file
-                                    // name equals the node's ID attribute: node ID 7 goes to
-                                    // 7.txt. Each ushort is stored as two little-endian bytes.
-                                    FilePath = Path.Combine(BinaryFolder, NodeId.ToString() + ".txt");
+                                    // A new GUID names the file, so files loaded within the same
+                                    // second keep their own values; the node's BinaryPath holds
+                                    // it. Each ushort is stored as two little-endian bytes.
+                                    FilePath = Path.Combine(BinaryFolder, Guid.NewGuid().ToString() + ".txt");
 
                                     using (FileStream stream = new FileStream(FilePath, FileMode.OpenOrCreate, FileAccess.Write))
                                     {
@@ -267,9 +267,7 @@ namespace DICOMCommon
                 }
                 string Value = "";
                 string ValuePath = "";
-                // Runs before the ID is assigned, so a file written out here is named after this
-                // node's ID.
-                Value = ExtractValue(el, ForEdit, IsMeta, UseUnicode, out ValuePath);
+                Value = ExtractValue(el, ForEdit, IsMeta, Alias == doc.DocumentElement, UseUnicode, out ValuePath);
 
 
                 string sNodeType = "Item";

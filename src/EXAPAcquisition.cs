@@ -152,6 +152,8 @@ namespace DICOMCommon
             }
             foreach (string filepath in allImageFilePaths)
             {
+                if (filepath == Path.Combine(_sharedFolder, outFile))
+                    continue;
                 // Files are flattened into the output folder. Two files with the same name in
                 // different subfolders collide, and File.Copy throws when the destination already
                 // exists.
@@ -159,7 +161,7 @@ namespace DICOMCommon
                 File.Copy(filepath, newDestination);
                 File.Delete(filepath);
             }
-            // File.Delete does not throw when the file is already gone.
+            // The exchange file, left behind by the loop, is deleted here.
             File.Delete(Path.Combine(_sharedFolder, outFile));
             return true;
         }

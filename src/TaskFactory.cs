@@ -35,20 +35,26 @@ namespace DICOMCommon
     }
 
     /// <summary>
-    /// Minimal task on a dedicated thread. Each continuation runs on the same thread, after the
-    /// action and in the order added.
+    /// Minimal task on a dedicated thread. Each continuation added before the action ends runs on
+    /// the same thread, after the action and in the order added; one added later starts at once
+    /// on a background thread of its own.
     /// </summary>
     public class Task
     {
         private Thread _t;
         private Action _action;
         private List<Action<Task>> _continuation;
+        private readonly object _lock = new object();
+        private bool _ended;
         //==========================================================
         private void Run() 
         {
             // If the action throws, the continuations are skipped and the exception ends the
             // thread.
             _action.Invoke();
+            // Once the flag is set, ContinueWith adds nothing more to the list.
+            lock (_lock)
+                _ended = true;
             if (_continuation != null) 
             {
                 foreach (Action<Task> action in _continuation) 
@@ -77,11 +83,17 @@ namespace DICOMCommon
         //==========================================================
         public Task ContinueWith(Action<Task> continuationAction) 
         {
-            // Continuations added after Run has started may race with the loop in Run, because the
-            // list is not locked.
-            if (_continuation == null) 
-                _continuation = new List<Action<Task>>();
-            _continuation.Add(continuationAction);
+            lock (_lock)
+            {
+                if (!_ended)
+                {
+                    if (_continuation == null) 
+                        _continuation = new List<Action<Task>>();
+                    _continuation.Add(continuationAction);
+                    return this;
+                }
+            }
+            new Task(() => continuationAction.Invoke(this), true).Start();
             // Returns this same task, not a new one, so chained calls all attach to one thread.
             return this;
         }

@@ -4,6 +4,8 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
 using System.Xml;
 using DICOMCommon;
 using rzdcxLib;
@@ -70,34 +72,67 @@ namespace DICOMCommon.Tests
             Assert.Equal("1.2.840.10008.1.2.4.50", Dcmtk.Value(dc, "0002,0010"));
         }
 
-        [Fact]
-        public void EditedTagsAreSavedWithSequencesAndBinaryValues()
+        /// <summary>A file to edit, explicit or implicit VR, with an ICC profile, an icon, private
+        /// elements and nested sequences; its binary values are the given bytes.</summary>
+        static string EditableFile(string folder, string name, string bytes, bool implicitVR)
         {
-            string folder = Dcmtk.TempFolder();
-            string file = Dcmtk.FromDump(folder, "edit",
+            string file = Dcmtk.FromDump(folder, name,
                 "(0008,0016) UI =SecondaryCaptureImageStorage\n(0008,0018) UI [1.2.3.9]\n(0008,0060) CS [OT]\n" +
-                "(0010,0010) PN [Doe^John]\n(0010,0020) LO [P1]\n(0028,0030) DS [0.5\\0.25]\n" +
+                "(0010,0010) PN [Doe^John]\n(0010,0020) LO [P1]\n(0028,0030) DS [0.5\\0.25]\n(0028,2000) OB " + bytes + "\n" +
                 "(0040,0275) SQ (Sequence with undefined length #=1)\n(fffe,e000) na (Item with undefined length #=2)\n" +
                 "(0040,0007) LO [Step]\n(0040,0008) SQ (Sequence with undefined length #=1)\n(fffe,e000) na (Item with undefined length #=1)\n" +
                 "(0008,0100) SH [CODE1]\n(fffe,e00d) na (ItemDelimitationItem)\n(fffe,e0dd) na (SequenceDelimitationItem)\n" +
-                "(fffe,e00d) na (ItemDelimitationItem)\n(fffe,e0dd) na (SequenceDelimitationItem)\n" + PrivateTags);
+                "(fffe,e00d) na (ItemDelimitationItem)\n(fffe,e0dd) na (SequenceDelimitationItem)\n" +
+                "(0088,0200) SQ (Sequence with undefined length #=1)\n(fffe,e000) na (Item with undefined length #=9)\n" +
+                "(0028,0002) US 1\n(0028,0004) CS [MONOCHROME2]\n(0028,0010) US 2\n(0028,0011) US 2\n(0028,0100) US 8\n" +
+                "(0028,0101) US 8\n(0028,0102) US 7\n(0028,0103) US 0\n(7fe0,0010) OB " + bytes + "\n" +
+                "(fffe,e00d) na (ItemDelimitationItem)\n(fffe,e0dd) na (SequenceDelimitationItem)\n" +
+                PrivateTags.Replace("01\\02\\03\\04", bytes));
+            if (!implicitVR)
+                return file;
+            Dcmtk.Run("dcmconv", "-q", "+ti", file, file + ".implicit");
+            return file + ".implicit";
+        }
+
+        /// <summary>The data set lines of a dump as tag and value, nested ones indented; VRs,
+        /// lengths, sequence and item lines and the given tags left out.</summary>
+        static List<string> DataSetValues(string dump, params string[] except)
+        {
+            return dump.Substring(dump.IndexOf("# Dicom-Data-Set")).Split('\n')
+                .Select(line => Regex.Match(line, @"^(\s*\((\w{4},\w{4})\)) (?!SQ|na)\S\S (.*?)\s+#"))
+                .Where(m => m.Success && !except.Contains(m.Groups[2].Value))
+                .Select(m => m.Groups[1].Value + " " + m.Groups[3].Value).ToList();
+        }
+
+        [Fact]
+        public void EditedTagsAreSavedAndEveryOtherValueIsKept()
+        {
+            string folder = Dcmtk.TempFolder();
+            string[] files = { EditableFile(folder, "explicit", "01\\02\\03\\04", false), EditableFile(folder, "implicit", "05\\06\\07\\08", true) };
             Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
             File.Copy(Directory.GetFiles("/usr/share", "dicom.dic", SearchOption.AllDirectories)[0], "dicom.dic", true);
+            string[] before = files.Select(Dcmtk.Dump).ToArray();
+            Assert.Contains("    (7fe0,0010) 0605\\0807", DataSetValues(before[1]));
 
-            XmlDocument doc = DICOMStructure.LoadStructure(file, true);
-            DICOMStructure.SetItemNodeValue((int)DICOM_TAGS_ENUM.PatientName, "Roe^Jane", doc.DocumentElement);
-            DICOMStructure.DeleteItemNode((int)DICOM_TAGS_ENUM.PatientID, doc, doc.DocumentElement);
-            DICOMStructure.CreateNodeFromTag((int)DICOM_TAGS_ENUM.InstitutionName, doc, null, "General Hospital");
-            DICOMStructure.SaveStructure(doc, file);
+            // Both are loaded before either is saved, within the same second.
+            XmlDocument[] docs = files.Select(f => DICOMStructure.LoadStructure(f, true)).ToArray();
+            for (int i = 0; i < files.Length; i++)
+            {
+                XmlDocument doc = docs[i];
+                DICOMStructure.SetItemNodeValue((int)DICOM_TAGS_ENUM.PatientName, "Roe^Jane", doc.DocumentElement);
+                DICOMStructure.DeleteItemNode((int)DICOM_TAGS_ENUM.PatientID, doc, doc.DocumentElement);
+                DICOMStructure.CreateNodeFromTag((int)DICOM_TAGS_ENUM.InstitutionName, doc, null, "General Hospital");
+                DICOMStructure.SaveStructure(doc, files[i]);
+            }
 
-            string dump = Dcmtk.Dump(file);
-            Assert.Equal("Roe^Jane", Dcmtk.Value(dump, "0010,0010"));
-            Assert.Null(Dcmtk.Value(dump, "0010,0020"));
-            Assert.Equal("General Hospital", Dcmtk.Value(dump, "0008,0080"));
-            Assert.Equal("0.5\\0.25", Dcmtk.Value(dump, "0028,0030"));
-            Assert.Contains("(0009,1002) OB 01\\02\\03\\04", dump);
-            Assert.Contains("[CODE1]", dump);
-            Assert.Equal("Step", Dcmtk.Value(dump, "0040,0007"));
+            for (int i = 0; i < files.Length; i++)
+            {
+                string dump = Dcmtk.Dump(files[i]);
+                Assert.Equal("Roe^Jane", Dcmtk.Value(dump, "0010,0010"));
+                Assert.Null(Dcmtk.Value(dump, "0010,0020"));
+                Assert.Equal("General Hospital", Dcmtk.Value(dump, "0008,0080"));
+                Assert.Equal(DataSetValues(before[i], "0010,0010", "0010,0020"), DataSetValues(dump, "0010,0010", "0008,0080"));
+            }
             Assert.Equal("PatientName", DICOMStructure.FindInDicByTag("(0010,0010)").Name);
         }
 

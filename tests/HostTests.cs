@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using DICOMCommon;
 using Xunit;
@@ -36,6 +37,14 @@ namespace DICOMCommon.Tests
             acquisition.StartAcquisitionProcess();
             Assert.True(hasImages);
             Assert.Equal("<Patient Name=\"Doe^John\" ID=\"P1\"/>", File.ReadAllText(Path.Combine(output, "image1.jpg")));
+            Assert.Empty(Directory.GetFiles(shared));
+
+            // A second acquisition into the same output folder; only images are left there.
+            File.WriteAllText(program, "#!/bin/sh\ncp \"$1\" \"$(dirname \"$1\")/image2.jpg\"\n");
+            hasImages = null;
+            acquisition.StartAcquisitionProcess();
+            Assert.True(hasImages);
+            Assert.Equal(new[] { "image1.jpg", "image2.jpg" }, Directory.GetFiles(output).Select(Path.GetFileName).OrderBy(n => n));
             Assert.Empty(Directory.GetFiles(shared));
 
             File.WriteAllText(program, "#!/bin/sh\n");
@@ -82,14 +91,16 @@ namespace DICOMCommon.Tests
         [Fact]
         public void TasksRunTheirContinuationsAndAbortWhenLate()
         {
-            // The action waits until its continuation is attached: one attached after the action
-            // ended is never run.
-            ManualResetEvent attached = new ManualResetEvent(false), done = new ManualResetEvent(false);
-            string order = "";
-            Task.Factory.StartNew(() => { attached.WaitOne(); order += "action,"; }).ContinueWith(t => { order += "continuation"; done.Set(); });
-            attached.Set();
-            Assert.True(done.WaitOne(5000));
-            Assert.Equal("action,continuation", order);
+            // Short actions, as hosts chain them: many end before their continuation is attached.
+            CountdownEvent done = new CountdownEvent(200);
+            int ranAfterAction = 0;
+            for (int i = 0; i < 200; i++)
+            {
+                bool ran = false;
+                Task.Factory.StartNew(() => ran = true).ContinueWith(t => { if (ran) Interlocked.Increment(ref ranAfterAction); done.Signal(); });
+            }
+            Assert.True(done.Wait(10000));
+            Assert.Equal(200, ranAfterAction);
 
             bool finished = false;
             Task slow = Task.Factory.StartNew(() => { Thread.Sleep(10000); finished = true; });

@@ -161,7 +161,10 @@ namespace rzdcxLib
             }
             else
             {
+                // A VR the dictionary does not know is taken as OB: the bytes as they are.
                 vr = DicomDictionary.VR(tag);
+                if (vr == VR_CODE.VR_CODE_UN)
+                    vr = VR_CODE.VR_CODE_OB;
                 length = BitConverter.ToUInt32(b, pos + 4);
                 pos += 8;
             }
