@@ -289,8 +289,8 @@ namespace DICOMCommon
                         DateTime dt = DateTime.ParseExact(patBirth, "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture); //format YYYYMMDD
                         TimeSpan span = DateTime.Now.Subtract(dt);
                         // Age in years, using the average Julian year. Example: 7305 days since
-                        // birth divided by 365.25 gives 20.0, which is written as "20". The result
-                        // depends on the day the tool runs.
+                        // birth divided by 365.25 gives 20.0, which is written as "020Y". The
+                        // result depends on the day the tool runs.
                         PatAgeFromBirth = span.TotalDays / 365.25;
                     }
                     catch (Exception ex)
@@ -319,11 +319,13 @@ namespace DICOMCommon
             SetTagValue(obj, Tags.PatientSize, PatientHeight);
             SetTagValue(obj, Tags.PatientWeight, PatientWeight);
             SetTagValue(obj, Tags.PatientSex, patSex);
-            // Runs only when the file had no age and a valid birth date. The tag is created if
-            // missing. ToString uses the current culture, so the decimal separator follows the
-            // machine's settings. Example: 20.456 rounds to 20.46.
+            // The computed age is written only when the file had no age and a valid birth date,
+            // and the tag is created if missing. It takes the age string form of whole years
+            // with a unit. Example: 20.456 is written as "020Y".
             if (PatientAge == "")
-                SetTagValue(obj, Tags.PatientAge, Math.Round(PatAgeFromBirth, 2).ToString(), true);
+                SetTagValue(obj, Tags.PatientAge, ((int)PatAgeFromBirth).ToString("000", CultureInfo.InvariantCulture) + "Y", true);
+            else if (PatientAge != "NotValid")
+                SetTagValue(obj, Tags.PatientAge, PatientAge);
 
             // Always created, so every processed file carries the de-identified flag.
             SetTagValue(obj, Tags.PatientIdentityRemoved, "YES", true);

@@ -495,6 +495,8 @@ namespace DICOMCommon
         private void RenameFiles(string SrcFldr, string DestFldr, List<PatientDest> ListOfPatients, bool CopyFiles)
         {
             string[] Files = Directory.GetFiles(SrcFldr);
+            // Listed before any file is moved, so the folders that this walk makes are not walked.
+            string[] Folders = Directory.GetDirectories(SrcFldr);
             DCXOBJ obj = null;
             DCXELM el = null;
             PatientDest Pdest = null;
@@ -541,32 +543,36 @@ namespace DICOMCommon
                                     else
                                         File.Move(s, Path.Combine(Idest.SeriesPath, Idest.GetNextImageName()));
                                 }
-                                catch (Exception)
+                                // A folder that cannot be made and a file that cannot be copied or
+                                // moved are passed on to the caller.
+                                catch (Exception ex) when (!(ex is IOException || ex is UnauthorizedAccessException))
                                 { 
                                 }
                             }
-                            catch (Exception)
+                            catch (Exception ex) when (!(ex is IOException || ex is UnauthorizedAccessException))
                             {
                             }
                         }
-                        catch (Exception)
+                        catch (Exception ex) when (!(ex is IOException || ex is UnauthorizedAccessException))
                         {
                             throw new Exception("Patient ID doesn't exist in DICOM files!!!");
                         }
                     }
                     catch (Exception ex)
                     {
-                        // Only the Patient ID error is passed on; files that cannot be opened are
-                        // skipped. The message text must match the one thrown above.
+                        // Only the Patient ID error and the errors of folders and files above are
+                        // passed on; files that cannot be opened are skipped. The message text
+                        // must match the one thrown above.
                         if (ex.Message == "Patient ID doesn't exist in DICOM files!!!")
                         {
                             throw new Exception("Patient ID doesn't exist in DICOM files!!!");
                         }
+                        if (ex is IOException || ex is UnauthorizedAccessException)
+                            throw;
                     }
                 }
             }
             // now scan all the sub folders
-            string[] Folders = Directory.GetDirectories(SrcFldr);
             foreach (string subfolder in Folders)
             {
                 // The same patient list is shared through the recursion, so folder numbers stay

@@ -25,11 +25,11 @@ namespace DICOMCommon
             app.StartLogging(LogName);
             app.ConnectionTimeout = TimeOut;
             DCXREQ req = new DCXREQClass();
-            if (useTLS)
-                req.SecurityContext = ds.GetClientSecurityContext(pClientType, TargetAE, Host, Port.ToString());
-            req.OnQueryResponseRecieved += OnResponse;
             try
             {
+                if (useTLS)
+                    req.SecurityContext = ds.GetClientSecurityContext(pClientType, TargetAE, Host, Port.ToString());
+                req.OnQueryResponseRecieved += OnResponse;
                 req.Query(LocalAE, TargetAE, Host, Port, SOPClassUID, query);
             }
             finally

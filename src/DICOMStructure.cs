@@ -415,6 +415,8 @@ namespace DICOMCommon
                     obj.RemoveElement(el.Tag);
                 it.Next();
             }
+            if (it != null && System.Runtime.InteropServices.Marshal.IsComObject(it))
+                System.Runtime.InteropServices.Marshal.ReleaseComObject(it);
             int tag;
             foreach (XmlNode node in doc.DocumentElement.ChildNodes)
             {

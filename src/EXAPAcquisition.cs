@@ -128,11 +128,13 @@ namespace DICOMCommon
 
         private void StartExternalProcess(string pathToXML)
         {
-            Process process = new Process();
-            process.StartInfo.FileName = _pathToEXE;
-            process.StartInfo.Arguments = pathToXML;
-            process.Start();
-            process.WaitForExit();
+            using (Process process = new Process())
+            {
+                process.StartInfo.FileName = _pathToEXE;
+                process.StartInfo.Arguments = pathToXML;
+                process.Start();
+                process.WaitForExit();
+            }
             EndAcquisitionProcess();
         }
 

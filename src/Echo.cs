@@ -16,20 +16,21 @@ namespace DICOMCommon
             app.StartLogging(LogName);
             app.ConnectionTimeout = TimeOut;
             DCXREQ req = new DCXREQClass();
-            if (UseTLS)
-            {
-                if(pClientType== SecurityType.Listener)
-                {
-                    req.SecurityContext = pDicomSecurity.GetListenerSecurityContext();
-                }
-                else
-                {
-                    req.SecurityContext = pDicomSecurity.GetClientSecurityContext(pClientType, TargetAE, Host, Port.ToString());
-                }
-               
-            }
             try
             {
+                // A security context that cannot be built fails the echo like the echo itself.
+                if (UseTLS)
+                {
+                    if(pClientType== SecurityType.Listener)
+                    {
+                        req.SecurityContext = pDicomSecurity.GetListenerSecurityContext();
+                    }
+                    else
+                    {
+                        req.SecurityContext = pDicomSecurity.GetClientSecurityContext(pClientType, TargetAE, Host, Port.ToString());
+                    }
+                   
+                }
                 req.Echo(LocalAE, TargetAE, Host, Port);
             }
             catch (Exception ex)

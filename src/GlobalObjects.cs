@@ -138,8 +138,10 @@ namespace DICOMCommon
                             if (pFolder.Contains("EDITED"))
                             {
                                 // Directory.Delete without recursion only removes empty folders,
-                                // so a subfolder still holding a file stays.
+                                // so a subfolder still holding a file stays. The list is reversed
+                                // so that subfolders go before the folders that hold them.
                                 string[] strPaths = Directory.GetDirectories(pFolder, "*.*", System.IO.SearchOption.AllDirectories);
+                                Array.Reverse(strPaths);
                                 foreach (string path in strPaths) { try { Directory.Delete(path); } catch (Exception ex) { string e = ex.Message; } }
                             }
                             // These fixed folders are emptied but kept. The checks use Contains on

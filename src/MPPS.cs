@@ -237,35 +237,43 @@ namespace DICOMCommon
 
 
         /// <summary>
-        /// Unlike Create, this catches nothing: network or server errors reach the caller, and the
-        /// log is not stopped.
+        /// Unlike Create, this catches nothing: network or server errors reach the caller. The log
+        /// is flushed and closed either way.
         /// </summary>
         public void Set(PPSState ToSend)
         {
             DCXAPP mpps_create = new DCXAPPClass();
             mpps_create.LogLevel = GlobalObjects.LogLevel;
             mpps_create.StartLogging(Path.Combine(GlobalObjects.PathToLogs, "LastMPPSSet.log"));
-            mpps_create.ConnectionTimeout = _NetConnectionInfo.Timeout;
-            
-            // Any state other than COMPLETED, IN_PROGRESS included, builds the DISCONTINUED
-            // message.
-            DCXOBJ output = (ToSend == PPSState.COMPLETED) ? BuildNSetCOMPLETEDObject() : BuildNSetDISCONTINUEDObject();
-            DCXREQ set_req = new DCXREQClass();
-
-            if (_NetConnectionInfo.UseTLS)
+            try
             {
-                set_req.SecurityContext = _DicomSecurity.GetClientSecurityContext(SecurityType.MWLClient,
-                                                                  _NetConnectionInfo.CalledETitle,
-                                                                  _NetConnectionInfo.Host,
-                                                                  _NetConnectionInfo.Port.ToString());
-            }
+                mpps_create.ConnectionTimeout = _NetConnectionInfo.Timeout;
+            
+                // Any state other than COMPLETED, IN_PROGRESS included, builds the DISCONTINUED
+                // message.
+                DCXOBJ output = (ToSend == PPSState.COMPLETED) ? BuildNSetCOMPLETEDObject() : BuildNSetDISCONTINUEDObject();
+                DCXREQ set_req = new DCXREQClass();
 
-            set_req.MPPS_Set(_NetConnectionInfo.CallingAETitle,
-                             _NetConnectionInfo.CalledETitle,
-                             _NetConnectionInfo.Host,
-                             _NetConnectionInfo.Port,
-                             output,
-                             _SOPInstanceUID);
+                if (_NetConnectionInfo.UseTLS)
+                {
+                    set_req.SecurityContext = _DicomSecurity.GetClientSecurityContext(SecurityType.MWLClient,
+                                                                      _NetConnectionInfo.CalledETitle,
+                                                                      _NetConnectionInfo.Host,
+                                                                      _NetConnectionInfo.Port.ToString());
+                }
+
+                set_req.MPPS_Set(_NetConnectionInfo.CallingAETitle,
+                                 _NetConnectionInfo.CalledETitle,
+                                 _NetConnectionInfo.Host,
+                                 _NetConnectionInfo.Port,
+                                 output,
+                                 _SOPInstanceUID);
+            }
+            finally
+            {
+                mpps_create.FlushLog();
+                mpps_create.StopLogging();
+            }
         }
 
 
@@ -311,10 +319,9 @@ namespace DICOMCommon
 
             DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.I_REF_PATIENT_SEQ, false, "");
 
-            // The step ID comes from the current time. In this format string "mm" means minutes
-            // and "hh" is the 12-hour clock, so two steps created at the same minute-second in the
-            // morning and the evening get the same ID.
-            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.I_PERFORMED_PROCEDURE_STEP_ID, false, DateTime.Now.ToString("yyyymmddhhmmssttt"));
+            // The step ID comes from the current time to the second, 14 characters, within the
+            // 16 that the attribute holds.
+            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.I_PERFORMED_PROCEDURE_STEP_ID, false, DateTime.Now.ToString("yyyyMMddHHmmss"));
             
             DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.I_PERFORMED_STATION_AE_TITLE, false, _NetConnectionInfo.CallingAETitle);
             DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.I_PERFORMED_STATION_NAME, _UseUnicode, _StationName);

@@ -246,7 +246,10 @@ namespace DICOMCommon
                     // After saving, OutputPath holds the full file path instead of the folder.
                     media.OutputPath = fileName;
                     if (isMultiframe)
+                    {
+                        NumOfImages++;
                         break;
+                    }
                     else if (_UpdateProgressBar != null && currProgress < GlobalObjects.CurrentProcedure.FilesCount - 1)
                         _UpdateProgressBar(currProgress);
                     currProgress++;

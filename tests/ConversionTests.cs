@@ -103,6 +103,7 @@ namespace DICOMCommon.Tests
 
             string[] files = procedure.GetFilesToSend();
             Assert.Equal(2, files.Length); // the multiframe object and the report
+            Assert.Equal(2, procedure.GetProcedureInfo().NumOfImages);
             string frames = Dcmtk.Dump(files[0]);
             Assert.Equal("1.2.840.10008.5.1.4.1.1.7.4", Dcmtk.Value(frames, "0008,0016"));
             Assert.Equal("2", Dcmtk.Value(frames, "0028,0008"));
@@ -186,9 +187,12 @@ namespace DICOMCommon.Tests
             Directory.CreateDirectory(plain);
             File.Copy(Path.Combine(cd, "PT001/ST001/SE001/IMG00001"), Path.Combine(plain, "x.dcm"));
             handler.RebuildFolder(plain, plain);
-            // The new folders are walked too, so the moved file is moved once more within its series.
-            Assert.Equal("PT001/ST001/SE001/IMG00002",
+            Assert.Equal("PT001/ST001/SE001/IMG00001",
                 Assert.Single(Directory.GetFiles(plain, "*", SearchOption.AllDirectories)).Substring(plain.Length + 1));
+            // A file that cannot be moved, its place being taken, is reported as an error.
+            File.Copy(Path.Combine(cd, "PT001/ST001/SE001/IMG00002"), Path.Combine(plain, "x.dcm"));
+            Assert.ThrowsAny<IOException>(() => handler.RebuildFolder(plain, plain));
+            File.Delete(Path.Combine(plain, "x.dcm"));
 
             DCXOBJ anonymous = new DCXOBJClass();
             DCXFunctions.InsertElement(anonymous, DICOM_TAGS_ENUM.SOPClassUID, SC);

@@ -23,7 +23,7 @@ namespace DICOMCommon.Tests
             "(0009,0010) LO [ACME 1.0]\n(0009,1001) LO [secret]\n(0009,1002) OB 01\\02\\03\\04\n";
 
         /// <summary>A JPEG image made by img2dcm (encapsulated pixel data) with a private block.</summary>
-        static string DcmtkImage(string folder, string name, string patient)
+        static string DcmtkImage(string folder, string name, string patient, string more = "")
         {
             string jpg = Path.Combine(folder, name + ".jpg"), dcm = Path.Combine(folder, name);
             using (Bitmap bmp = new Bitmap(16, 8))
@@ -33,7 +33,7 @@ namespace DICOMCommon.Tests
             }
             string keys = Dcmtk.FromDump(folder, name + ".keys",
                 "(0008,0060) CS [OT]\n(0010,0010) PN [" + patient + "]\n(0010,0020) LO [ID-" + patient + "]\n" +
-                "(0010,0030) DA [19800131]\n(0020,000d) UI [1.2.3.4.5]\n(0018,0015) CS [CHEST]\n" + PrivateTags);
+                "(0010,0030) DA [19800131]\n(0020,000d) UI [1.2.3.4.5]\n(0018,0015) CS [CHEST]\n" + PrivateTags + more);
             Dcmtk.Run("img2dcm", "-q", "-df", keys, jpg, dcm);
             return dcm;
         }
@@ -43,7 +43,7 @@ namespace DICOMCommon.Tests
         {
             string folder = Dcmtk.TempFolder();
             string a = DcmtkImage(folder, "a", "Doe^John"), b = DcmtkImage(folder, "b", "Doe^John");
-            string c = DcmtkImage(folder, "c", "Roe^Jane");
+            string c = DcmtkImage(folder, "c", "Roe^Jane", "(0010,1010) AS [045Y]\n");
             string before = Dcmtk.Dump(a);
 
             Anonymizer.AnonymizeDICOMFiles(new List<string> { a, b }, false);
@@ -59,6 +59,9 @@ namespace DICOMCommon.Tests
             Assert.NotEqual(Dcmtk.Value(before, "0008,0018"), Dcmtk.Value(da, "0008,0018"));
             Assert.Equal(Dcmtk.Value(da, "0008,0018"), Dcmtk.Value(da, "0002,0003"));
             Assert.Equal("YES", Dcmtk.Value(da, "0012,0062"));
+            // An age in the file is kept; without one it is computed from the birth date.
+            Assert.Equal("045Y", Dcmtk.Value(dc, "0010,1010"));
+            Assert.Matches(@"^\d{3}Y$", Dcmtk.Value(da, "0010,1010"));
             // Every standard data set tag stays even when private tags are removed, and these keep
             // their values; private ones go only when asked.
             foreach (string line in before.Split('\n'))

@@ -47,6 +47,8 @@ namespace DICOMCommon.Tests
             Assert.Contains("released", File.ReadAllText(Log));
 
             Assert.StartsWith("Echo failed", Echo.SendEcho(Log, Local, "ECHOSCP", Host, 11119, 5, false, null, SecurityType.StorageClient));
+            // No listener settings to build the TLS context from.
+            Assert.StartsWith("Echo failed", Echo.SendEcho(Log, Local, "TLSSCP", Host, 11113, 5, true, new DicomSecurity(), SecurityType.Listener));
         }
 
         [Fact]
