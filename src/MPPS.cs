@@ -96,8 +96,8 @@ namespace DICOMCommon
 
             _ScheduledProcedureStepID = procInfo.ScheduledProcedureStepID;
             _ScheduledProcedureStepDescription =procInfo.ScheduledProcedureStepDescription;
-            // Empty means no step has been created yet; SendMPPS tests this before sending any
-            // Set.
+            // Empty means no step has been created yet; SendMPPS and Cancel test this before
+            // sending any Set.
             _SOPInstanceUID = string.Empty;
             _StationName = procInfo.StationName;
 
@@ -181,7 +181,10 @@ namespace DICOMCommon
 
         public void Cancel()
         {
-            Set(PPSState.DICOUNTINUED);
+            if (_SOPInstanceUID != string.Empty)
+            {
+                Set(PPSState.DICOUNTINUED);
+            }
         }
 
 
