@@ -61,15 +61,15 @@ namespace DICOMCommon
         public virtual void ToDICOM(DCXOBJ output)
         {
             this.SeriesInstanceUID = DCXFunctions.GetElementValueAsString(output,
-                (int)DICOM_TAGS_ENUM.seriesInstanceUID,
+                (int)DICOM_TAGS_ENUM.SeriesInstanceUID,
                 false);
 
             this.SOPInstanceUID = DCXFunctions.GetElementValueAsString(output,
-                (int)DICOM_TAGS_ENUM.sopInstanceUID,
+                (int)DICOM_TAGS_ENUM.SOPInstanceUID,
                 false);
 
             this.SOPClassUID = DCXFunctions.GetElementValueAsString(output,
-                (int)DICOM_TAGS_ENUM.sopClassUid,
+                (int)DICOM_TAGS_ENUM.SOPClassUID,
                 false);
 
             // The comment is written only when it was edited away from the default. Trim applies

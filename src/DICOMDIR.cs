@@ -96,7 +96,7 @@ namespace DICOMCommon
         {
             // Throws if the element is missing, because the result of GetElement is used without a
             // check.
-            string s = ((DCXELM)obj.GetElement((int)DICOM_TAGS_ENUM.DICT_IMAGE_POSITION_PATIENT_0020_0032)).Value.ToString();
+            string s = ((DCXELM)obj.GetElement((int)DICOM_TAGS_ENUM.ImagePositionPatient)).Value.ToString();
 
             int idx = s.LastIndexOf("\\");
             if (idx >= 0)
@@ -172,7 +172,7 @@ namespace DICOMCommon
                         {
                             // If opening fails, reading an element from the empty object is
                             // expected to throw, so the outer catch skips this file.
-                            newObj.getElementByTag(((int)DICOM_TAGS_ENUM.DICT_SOP_CLASS_UID_0008_0016));
+                            newObj.getElementByTag(((int)DICOM_TAGS_ENUM.SOPClassUID));
                         }
 
                         newBin = GetInfoFromDICOMObject(newObj);
@@ -216,15 +216,15 @@ namespace DICOMCommon
             {
                 // Patient name and ID are decoded as UTF-8 only when Specific Character Set
                 // contains "192"; UIDs and numeric fields are always read without Unicode.
-                bool UseUncode =  DCXFunctions.GetElementValueAsString(obj, (int)(DICOM_TAGS_ENUM.DICT_SPECIFIC_CHARACTER_SET_0008_0005),false).Contains("192");
-                newBin.Patient_Name = DCXFunctions.GetElementValueAsString(obj, (int)(DICOM_TAGS_ENUM.DICT_PATIENT_NAME_0010_0010), UseUncode);
-                newBin.Patient_ID = DCXFunctions.GetElementValueAsString(obj, (int)(DICOM_TAGS_ENUM.DICT_PATIENT_ID_0010_0020),UseUncode);
-                newBin.Study_Instance_UID = DCXFunctions.GetElementValueAsString(obj, (int)(DICOM_TAGS_ENUM.DICT_STUDY_INSTANCE_UID_0020_000D),false);
-                newBin.Series_Instance_UID = DCXFunctions.GetElementValueAsString(obj, (int)(DICOM_TAGS_ENUM.DICT_SERIES_INSTANCE_UID_0020_000E),false);
-                newBin.Columns = DCXFunctions.GetElementValueAsString(obj, (int)(DICOM_TAGS_ENUM.DICT_COLUMNS_0028_0011),false);
-                newBin.Rows = DCXFunctions.GetElementValueAsString(obj, (int)(DICOM_TAGS_ENUM.DICT_ROWS_0028_0010),false);
-                newBin.Image_Type = DCXFunctions.GetElementValueAsString(obj, (int)(DICOM_TAGS_ENUM.DICT_IMAGE_TYPE_0008_0008),false);
-                newBin.Image_Orientation_Patient = DCXFunctions.GetElementValueAsString(obj, (int)(DICOM_TAGS_ENUM.DICT_IMAGE_ORIENTATION_PATIENT_0020_0037),false);
+                bool UseUncode =  DCXFunctions.GetElementValueAsString(obj, (int)(DICOM_TAGS_ENUM.SpecificCharacterSet),false).Contains("192");
+                newBin.Patient_Name = DCXFunctions.GetElementValueAsString(obj, (int)(DICOM_TAGS_ENUM.PatientName), UseUncode);
+                newBin.Patient_ID = DCXFunctions.GetElementValueAsString(obj, (int)(DICOM_TAGS_ENUM.PatientID),UseUncode);
+                newBin.Study_Instance_UID = DCXFunctions.GetElementValueAsString(obj, (int)(DICOM_TAGS_ENUM.StudyInstanceUID),false);
+                newBin.Series_Instance_UID = DCXFunctions.GetElementValueAsString(obj, (int)(DICOM_TAGS_ENUM.SeriesInstanceUID),false);
+                newBin.Columns = DCXFunctions.GetElementValueAsString(obj, (int)(DICOM_TAGS_ENUM.Columns),false);
+                newBin.Rows = DCXFunctions.GetElementValueAsString(obj, (int)(DICOM_TAGS_ENUM.Rows),false);
+                newBin.Image_Type = DCXFunctions.GetElementValueAsString(obj, (int)(DICOM_TAGS_ENUM.ImageType),false);
+                newBin.Image_Orientation_Patient = DCXFunctions.GetElementValueAsString(obj, (int)(DICOM_TAGS_ENUM.ImageOrientationPatient),false);
             }
             catch (Exception)
             {
@@ -514,7 +514,7 @@ namespace DICOMCommon
                         obj.openFile(s);
                         try
                         {
-                            el = obj.getElementByTag((int)DICOM_TAGS_ENUM.DICT_PATIENT_ID_0010_0020);
+                            el = obj.getElementByTag((int)DICOM_TAGS_ENUM.PatientID);
                             // A missing Patient ID throws the marker message, which aborts the
                             // whole rebuild.
                             Pdest = FindPatientInDestList(ListOfPatients, el.Value.ToString(), DestFldr);
@@ -522,7 +522,7 @@ namespace DICOMCommon
                                 Directory.CreateDirectory(Pdest.PatientPath);
                             try
                             {
-                                el = obj.getElementByTag((int)DICOM_TAGS_ENUM.DICT_STUDY_INSTANCE_UID_0020_000D);
+                                el = obj.getElementByTag((int)DICOM_TAGS_ENUM.StudyInstanceUID);
                                 // A missing study or series UID is caught and the file is skipped
                                 // without an error.
                                 Sdest = Pdest.FindStudyInDestList(el.Value.ToString(), Pdest.PatientPath);
@@ -592,7 +592,7 @@ namespace DICOMCommon
             while (!it.AtEnd())
             {
                 el = it.Get();
-                if (el.Tag == (int)DICOM_TAGS_ENUM.DICT_SERIES_INSTANCE_UID_0020_000E)
+                if (el.Tag == (int)DICOM_TAGS_ENUM.SeriesInstanceUID)
                 {
                     return el.Value.ToString();
                 }

@@ -131,18 +131,18 @@ namespace DICOMCommon
             // Results are read with transcoding only when the returned character set names ISO_IR
             // 192, so text tags are decoded as UTF-8 only for Unicode replies; dates, sex and UIDs
             // are always read without it.
-            bool useTranscoding = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.t_00080005, false).Contains("192"); ;
+            bool useTranscoding = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.SpecificCharacterSet, false).Contains("192"); ;
 
-            PatientID = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.t_00100020, useTranscoding);
+            PatientID = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.PatientID, useTranscoding);
             // The toolkit helper can hand back the literal "<null>" for patient ID; it is turned
             // into an empty string so sorting and IsEqual treat it like a missing value.
             if (PatientID == "<null>")
                 PatientID = String.Empty;
-            PatientName = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.t_00100010, useTranscoding);
-            PatientBirthDate = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.t_00100030, false);
-            PatientSex = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.t_00100040, false);
-            AccessionNumber = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.t_00080050, false);
-            ModalitiesInStudy = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.t_00080061, false);
+            PatientName = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.PatientName, useTranscoding);
+            PatientBirthDate = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.PatientBirthDate, false);
+            PatientSex = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.PatientSex, false);
+            AccessionNumber = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.AccessionNumber, false);
+            ModalitiesInStudy = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.ModalitiesInStudy, false);
             // Spaces are stripped before the trailing check, so "CT\MR\ " becomes "CT\MR\" and
             // then "CT\MR".
             ModalitiesInStudy = ModalitiesInStudy.Replace(" ", String.Empty);
@@ -151,18 +151,18 @@ namespace DICOMCommon
                 // incoming studies has a trailing "\" in the moan
                 ModalitiesInStudy = ModalitiesInStudy.Substring(0, ModalitiesInStudy.Length - 1);
             }
-            StudyUID = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.t_0020000D, false);
-            StudyDescription = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.t_00081030, useTranscoding);
-            ReferringPhysiciansName = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.t_00080090, useTranscoding);
-            NumberOfStudyRelatedSeries = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.t_00201206, false);
+            StudyUID = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.StudyInstanceUID, false);
+            StudyDescription = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.StudyDescription, useTranscoding);
+            ReferringPhysiciansName = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.ReferringPhysicianName, useTranscoding);
+            NumberOfStudyRelatedSeries = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.NumberOfStudyRelatedSeries, false);
             // A missing series count is shown as "1", so a study always reports at least one
             // series; the instance count gets no such default.
             if (NumberOfStudyRelatedSeries == "")
                 NumberOfStudyRelatedSeries = "1";
-            NumberOfStudyRelatedInstances = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.t_00201208, false);
-            StudyID = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.t_00200010, false);
-            StudyDate = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.t_00080020, false);
-            StudyTime = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.t_00080030, false);
+            NumberOfStudyRelatedInstances = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.NumberOfStudyRelatedInstances, false);
+            StudyID = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.StudyID, false);
+            StudyDate = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.StudyDate, false);
+            StudyTime = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.StudyTime, false);
         }
 
         /// <summary>
@@ -172,20 +172,20 @@ namespace DICOMCommon
         static public DCXOBJ CreateQueryObject()
         {
             DCXOBJ retOBJ = new DCXOBJClass();
-            DCXFunctions.InsertElement(retOBJ, DICOM_TAGS_ENUM.t_00100020, false, "");	//insert patient return key
-            DCXFunctions.InsertElement(retOBJ, DICOM_TAGS_ENUM.t_00100010, false, "");	//insert patient return key
-            DCXFunctions.InsertElement(retOBJ, DICOM_TAGS_ENUM.t_00100030, false, "");	//insert patient return key
-            DCXFunctions.InsertElement(retOBJ, DICOM_TAGS_ENUM.t_00100040, false, "");	//insert patient return key
-            DCXFunctions.InsertElement(retOBJ, DICOM_TAGS_ENUM.t_00080050, false, "");	//insert study return key
-            DCXFunctions.InsertElement(retOBJ, DICOM_TAGS_ENUM.t_00080061, false, "");	//insert study return key
-            DCXFunctions.InsertElement(retOBJ, DICOM_TAGS_ENUM.t_0020000D, false, "");	//insert study return key
-            DCXFunctions.InsertElement(retOBJ, DICOM_TAGS_ENUM.t_00081030, false, "");	//insert study return key
-            DCXFunctions.InsertElement(retOBJ, DICOM_TAGS_ENUM.t_00080090, false, "");	//insert study return key
-            DCXFunctions.InsertElement(retOBJ, DICOM_TAGS_ENUM.t_00201206, false, "");	//insert study return key
-            DCXFunctions.InsertElement(retOBJ, DICOM_TAGS_ENUM.t_00201208, false, "");	//insert study return key
-            DCXFunctions.InsertElement(retOBJ, DICOM_TAGS_ENUM.t_00200010, false, "");	//insert study return key
-            DCXFunctions.InsertElement(retOBJ, DICOM_TAGS_ENUM.t_00080020, false, "");	//insert study return key
-            DCXFunctions.InsertElement(retOBJ, DICOM_TAGS_ENUM.t_00080030, false, "");	//insert study return key
+            DCXFunctions.InsertElement(retOBJ, DICOM_TAGS_ENUM.PatientID, false, "");	//insert patient return key
+            DCXFunctions.InsertElement(retOBJ, DICOM_TAGS_ENUM.PatientName, false, "");	//insert patient return key
+            DCXFunctions.InsertElement(retOBJ, DICOM_TAGS_ENUM.PatientBirthDate, false, "");	//insert patient return key
+            DCXFunctions.InsertElement(retOBJ, DICOM_TAGS_ENUM.PatientSex, false, "");	//insert patient return key
+            DCXFunctions.InsertElement(retOBJ, DICOM_TAGS_ENUM.AccessionNumber, false, "");	//insert study return key
+            DCXFunctions.InsertElement(retOBJ, DICOM_TAGS_ENUM.ModalitiesInStudy, false, "");	//insert study return key
+            DCXFunctions.InsertElement(retOBJ, DICOM_TAGS_ENUM.StudyInstanceUID, false, "");	//insert study return key
+            DCXFunctions.InsertElement(retOBJ, DICOM_TAGS_ENUM.StudyDescription, false, "");	//insert study return key
+            DCXFunctions.InsertElement(retOBJ, DICOM_TAGS_ENUM.ReferringPhysicianName, false, "");	//insert study return key
+            DCXFunctions.InsertElement(retOBJ, DICOM_TAGS_ENUM.NumberOfStudyRelatedSeries, false, "");	//insert study return key
+            DCXFunctions.InsertElement(retOBJ, DICOM_TAGS_ENUM.NumberOfStudyRelatedInstances, false, "");	//insert study return key
+            DCXFunctions.InsertElement(retOBJ, DICOM_TAGS_ENUM.StudyID, false, "");	//insert study return key
+            DCXFunctions.InsertElement(retOBJ, DICOM_TAGS_ENUM.StudyDate, false, "");	//insert study return key
+            DCXFunctions.InsertElement(retOBJ, DICOM_TAGS_ENUM.StudyTime, false, "");	//insert study return key
 
             return retOBJ;
         }
@@ -275,34 +275,34 @@ namespace DICOMCommon
             DCXOBJ retVal = DicomQueryEntry.CreateQueryObject();
 
             if (_UseUnicode)
-                DCXFunctions.InsertElement(retVal, DICOM_TAGS_ENUM.t_00080005, false, "ISO_IR 192");    //set char set. utf8
+                DCXFunctions.InsertElement(retVal, DICOM_TAGS_ENUM.SpecificCharacterSet, false, "ISO_IR 192");    //set char set. utf8
             else
-                DCXFunctions.InsertElement(retVal, DICOM_TAGS_ENUM.t_00080005, false, "ISO_IR 100");    //set char set. layting1
+                DCXFunctions.InsertElement(retVal, DICOM_TAGS_ENUM.SpecificCharacterSet, false, "ISO_IR 100");    //set char set. layting1
 
             // One element object is re-initialised and reused for every key; this relies on
             // insertElement storing the value rather than keeping the element itself.
             DCXELM tCurElm = new DCXELMClass(); 
-            tCurElm.Init((int)DICOM_TAGS_ENUM.t_00080052); //query retrieve level
+            tCurElm.Init((int)DICOM_TAGS_ENUM.QueryRetrieveLevel); //query retrieve level
             // STUDY level asks for one response per matching study, which the constructor from
             // DCXOBJ turns into one entry.
             tCurElm.Value = "STUDY";
             retVal.insertElement(tCurElm);
-            tCurElm.Init((int)DICOM_TAGS_ENUM.t_00100010); //query patient name
+            tCurElm.Init((int)DICOM_TAGS_ENUM.PatientName); //query patient name
             DCXFunctions.SetElementStringValue(tCurElm, _UseUnicode, PatientName);
             retVal.insertElement(tCurElm);
-            tCurElm.Init((int)DICOM_TAGS_ENUM.t_00100020); //query patient id
+            tCurElm.Init((int)DICOM_TAGS_ENUM.PatientID); //query patient id
             DCXFunctions.SetElementStringValue(tCurElm, _UseUnicode, PatientID);
             retVal.insertElement(tCurElm);
-            tCurElm.Init((int)DICOM_TAGS_ENUM.t_00100040); //patient sex
+            tCurElm.Init((int)DICOM_TAGS_ENUM.PatientSex); //patient sex
             tCurElm.Value = PatientSex;
             retVal.insertElement(tCurElm);
-            tCurElm.Init((int)DICOM_TAGS_ENUM.t_00080050); //accession number
+            tCurElm.Init((int)DICOM_TAGS_ENUM.AccessionNumber); //accession number
             tCurElm.Value = AccessionNumber;
             retVal.insertElement(tCurElm);
-            tCurElm.Init((int)DICOM_TAGS_ENUM.t_00080020); //study date
+            tCurElm.Init((int)DICOM_TAGS_ENUM.StudyDate); //study date
             tCurElm.Value = StudyDate;
             retVal.insertElement(tCurElm);
-            tCurElm.Init((int)DICOM_TAGS_ENUM.t_00100030); //birth day
+            tCurElm.Init((int)DICOM_TAGS_ENUM.PatientBirthDate); //birth day
             tCurElm.Value = BirthDate;
             retVal.insertElement(tCurElm);
             return retVal;

@@ -85,7 +85,7 @@ namespace DICOMCommon
             // create message always carries a study UID. A null value is not empty and passes
             // through unchanged.
             _StudyUID = _StudyUID = procInfo.StudyInstanceUID != string.Empty ? procInfo.StudyInstanceUID :
-                                                                    uid.CreateUID(UID_TYPE.UID_STUDY);
+                                                                    uid.CreateUID(UID_TYPE.UID_TYPE_STUDY);
 
             _Modality = procInfo.Modality;
 
@@ -112,12 +112,12 @@ namespace DICOMCommon
         /// </summary>
         public static void InsertCommonValuesForNSetSeries(DCXOBJ series_item)
         {
-            DCXFunctions.InsertElement(series_item, DICOM_TAGS_ENUM.I_PERFORMING_PHYSICIANS_NAME, false, "");
+            DCXFunctions.InsertElement(series_item, DICOM_TAGS_ENUM.PerformingPhysicianName, false, "");
 
-            DCXFunctions.InsertElement(series_item, DICOM_TAGS_ENUM.I_PROTOCOL_NAME, false, "MODALIZERPLUS");
-            DCXFunctions.InsertElement(series_item, DICOM_TAGS_ENUM.I_OPERATORS_NAME, false, "");
-            DCXFunctions.InsertElement(series_item, DICOM_TAGS_ENUM.I_SERIES_DESCRIPTION, false, "");
-            DCXFunctions.InsertElement(series_item, DICOM_TAGS_ENUM.I_RETRIEVE_AE_TITLE, false, "");
+            DCXFunctions.InsertElement(series_item, DICOM_TAGS_ENUM.ProtocolName, false, "MODALIZERPLUS");
+            DCXFunctions.InsertElement(series_item, DICOM_TAGS_ENUM.OperatorsName, false, "");
+            DCXFunctions.InsertElement(series_item, DICOM_TAGS_ENUM.SeriesDescription, false, "");
+            DCXFunctions.InsertElement(series_item, DICOM_TAGS_ENUM.RetrieveAETitle, false, "");
 
         }
 
@@ -127,11 +127,11 @@ namespace DICOMCommon
         /// </summary>
         public static void InsertCommonValuesForNSetPPS(DCXOBJ output)
         {
-            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.I_PERFORMED_PROCEDURE_STEP_END_DATE, DateTime.Now);
-            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.I_PERFORMED_PROCEDURE_STEP_END_TIME, DateTime.Now);
-            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.I_PERFORMED_PROCEDURE_TYPE_DESCRIPTION, false, "");
-            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.I_PROCEDURE_CODE_SEQ, false, "");
-            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.I_PERFORMED_PROTOCOL_CODE_SEQ, false, "");
+            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.PerformedProcedureStepEndDate, DateTime.Now);
+            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.PerformedProcedureStepEndTime, DateTime.Now);
+            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.PerformedProcedureTypeDescription, false, "");
+            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.ProcedureCodeSequence, false, "");
+            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.PerformedProtocolCodeSequence, false, "");
         }
 
 
@@ -171,8 +171,8 @@ namespace DICOMCommon
                 // set the correct performed sequence_item
                 if (Series != null)
                 {
-                    Series.MySequenceTag = medium.Type == MediaTypes.Image ? DICOM_TAGS_ENUM.I_REF_IMAGE_SEQ :
-                                                                                           DICOM_TAGS_ENUM.I_REF_NON_IMAGE_COMPOSITE_SOP_INSTANCE_SEQ;
+                    Series.MySequenceTag = medium.Type == MediaTypes.Image ? DICOM_TAGS_ENUM.ReferencedImageSequence :
+                                                                                           DICOM_TAGS_ENUM.ReferencedNonImageCompositeSOPInstanceSequence;
 
                 }
             }
@@ -291,76 +291,76 @@ namespace DICOMCommon
             DCXELM ppa = new DCXELMClass();
             DCXUID uid = new DCXUIDClass();
 
-            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.I_STUDY_INSTANCE_UID, false, _StudyUID);
+            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.StudyInstanceUID, false, _StudyUID);
 
-            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.I_REF_STUDY_SEQ, false, "");
+            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.ReferencedStudySequence, false, "");
 
-            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.I_ACCESSION_NUMBER, false, _AccessionNumber);
+            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.AccessionNumber, false, _AccessionNumber);
 
 
-            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.I_REQUESTED_PROCEDURE_ID, false, _RequestedProcedureID);
-            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.I_REQUESTED_PROCEDURE_DESCRIPTION, _UseUnicode, _RequestedProcedureDescription);
+            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.RequestedProcedureID, false, _RequestedProcedureID);
+            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.RequestedProcedureDescription, _UseUnicode, _RequestedProcedureDescription);
 
             // ------- scheduled_step sequence item ---------
-            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.I_SCHEDULED_PROCEDURE_STEP_ID, false, _ScheduledProcedureStepID);
-            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.I_SCHEDULED_PROCEDURE_STEP_DESCRIPTION, _UseUnicode, _ScheduledProcedureStepDescription);
-            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.I_SCHEDULED_PROTOCOL_CODE_SEQ, false, "");
+            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.ScheduledProcedureStepID, false, _ScheduledProcedureStepID);
+            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.ScheduledProcedureStepDescription, _UseUnicode, _ScheduledProcedureStepDescription);
+            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.ScheduledProtocolCodeSequence, false, "");
             DCXOBJ requested_procedure = output as DCXOBJ;
 
             DCXOBJIterator requested_procedure_sequence = new DCXOBJIteratorClass();
             requested_procedure_sequence.Insert(requested_procedure);
-            ppa.Init((int)DICOM_TAGS_ENUM.I_SCHEDULED_STEP_ATTRIBUTES_SEQ);
+            ppa.Init((int)DICOM_TAGS_ENUM.ScheduledStepAttributesSequence);
             ppa.Value = requested_procedure_sequence;
 
 
             DCXOBJ output2 = new DCXOBJClass();
             output2.insertElement(ppa);
-            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.I_PATIENT_NAME, _UseUnicode,_PatientName);
-            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.I_PATIENT_ID, _UseUnicode, _PatientID);
-            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.I_PATIENT_BIRTH_DATE,false,_PatientBirthdate);
-            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.I_PATIENT_SEX,false, _PatientSex);
+            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.PatientName, _UseUnicode,_PatientName);
+            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.PatientID, _UseUnicode, _PatientID);
+            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.PatientBirthDate,false,_PatientBirthdate);
+            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.PatientSex,false, _PatientSex);
 
-            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.I_REF_PATIENT_SEQ, false, "");
+            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.ReferencedPatientSequence, false, "");
 
             // The step ID comes from the current time to the second, 14 characters, within the
             // 16 that the attribute holds.
-            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.I_PERFORMED_PROCEDURE_STEP_ID, false, DateTime.Now.ToString("yyyyMMddHHmmss"));
+            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.PerformedProcedureStepID, false, DateTime.Now.ToString("yyyyMMddHHmmss"));
             
-            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.I_PERFORMED_STATION_AE_TITLE, false, _NetConnectionInfo.CallingAETitle);
-            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.I_PERFORMED_STATION_NAME, _UseUnicode, _StationName);
+            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.PerformedStationAETitle, false, _NetConnectionInfo.CallingAETitle);
+            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.PerformedStationName, _UseUnicode, _StationName);
             
-            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.I_PERFORMED_LOCATION, false, "");
+            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.PerformedLocation, false, "");
             
             //CS  00400252 PPS_STATUS
-            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.I_PERFORMED_PROCEDURE_STEP_STATUS, false, "IN PROGRESS");
+            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.PerformedProcedureStepStatus, false, "IN PROGRESS");
             
             //CS  00400254 PPS_DESCRIPTION
-            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.I_PERFORMED_PROCEDURE_STEP_DESCRIPTION, false, "");
+            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.PerformedProcedureStepDescription, false, "");
             
             //DA  00400244 PPS_START_DATE
-            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.I_PERFORMED_PROCEDURE_STEP_START_DATE, DateTime.Now);
+            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.PerformedProcedureStepStartDate, DateTime.Now);
             
             //TM  00400245 PPS_START_TIME
-            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.I_PERFORMED_PROCEDURE_STEP_START_TIME, DateTime.Now);
+            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.PerformedProcedureStepStartTime, DateTime.Now);
 
-            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.I_PERFORMED_PROCEDURE_TYPE_DESCRIPTION, false, "");
+            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.PerformedProcedureTypeDescription, false, "");
 
-            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.I_PROCEDURE_CODE_SEQ, false, "");
+            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.ProcedureCodeSequence, false, "");
             
             // The end date and end time are sent empty here. The DISCONTINUED message fills them
             // in.
-            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.I_PERFORMED_PROCEDURE_STEP_END_DATE, false, "");
+            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.PerformedProcedureStepEndDate, false, "");
             
-            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.I_PERFORMED_PROCEDURE_STEP_END_TIME, false, "");
+            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.PerformedProcedureStepEndTime, false, "");
 
             //CS  00080060 MODALITY
-            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.I_MODALITY, false, _Modality);
+            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.Modality, false, _Modality);
 
-            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.I_STUDY_ID, false, "");
+            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.StudyID, false, "");
 
-            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.I_PERFORMED_PROTOCOL_CODE_SEQ, false, "");
+            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.PerformedProtocolCodeSequence, false, "");
             
-            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.I_PERFORMED_SERIES_SEQ, false, "");
+            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.PerformedSeriesSequence, false, "");
             return output2;
         }
 
@@ -373,7 +373,7 @@ namespace DICOMCommon
         {
             DCXOBJ output = new DCXOBJClass();
 
-            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.I_PERFORMED_PROCEDURE_STEP_DESCRIPTION, _UseUnicode, _ScheduledProcedureStepDescription);
+            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.PerformedProcedureStepDescription, _UseUnicode, _ScheduledProcedureStepDescription);
 
             _MPPSRelationshipModule.ToDICOM(output);
 
@@ -389,19 +389,19 @@ namespace DICOMCommon
             DCXOBJ output3 = new DCXOBJClass();
             DCXELM element3 = new DCXELMClass();
 
-            DCXFunctions.InsertElement(output3, DICOM_TAGS_ENUM.I_PERFORMED_PROCEDURE_STEP_STATUS, false, "DISCONTINUED");
+            DCXFunctions.InsertElement(output3, DICOM_TAGS_ENUM.PerformedProcedureStepStatus, false, "DISCONTINUED");
 
-            DCXFunctions.InsertElement(output3, DICOM_TAGS_ENUM.I_PERFORMED_PROCEDURE_STEP_DESCRIPTION, _UseUnicode, _ScheduledProcedureStepDescription);
+            DCXFunctions.InsertElement(output3, DICOM_TAGS_ENUM.PerformedProcedureStepDescription, _UseUnicode, _ScheduledProcedureStepDescription);
             
             InsertCommonValuesForNSetPPS(output3);
             
             DCXOBJIterator DCXOBJIterator = new DCXOBJIteratorClass();
             DCXOBJ series_item = new DCXOBJClass();
 
-            DCXFunctions.InsertElement(series_item, DICOM_TAGS_ENUM.I_SERIES_INSTANCE_UID, false, (new DCXUIDClass()).CreateUID(UID_TYPE.UID_SERIES));
+            DCXFunctions.InsertElement(series_item, DICOM_TAGS_ENUM.SeriesInstanceUID, false, (new DCXUIDClass()).CreateUID(UID_TYPE.UID_TYPE_SERIES));
             InsertCommonValuesForNSetSeries(series_item);
             DCXOBJIterator.Insert(series_item);
-            element3.Init((int)DICOM_TAGS_ENUM.I_PERFORMED_SERIES_SEQ);
+            element3.Init((int)DICOM_TAGS_ENUM.PerformedSeriesSequence);
             element3.Value = DCXOBJIterator;
             output3.insertElement(element3);
 

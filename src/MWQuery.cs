@@ -138,7 +138,7 @@ namespace DICOMCommon
 			element = new DCXELMClass();
 
             // station AET
-            element.Init((int)DICOM_TAGS_ENUM.I_SCHEDULED_STATION_AE_TITLE);
+            element.Init((int)DICOM_TAGS_ENUM.ScheduledStationAETitle);
             if(AdvancedFilter)
             {
                 element.Value = StationName;
@@ -152,7 +152,7 @@ namespace DICOMCommon
 			querySeq.insertElement(element);
 
             // Modality
-			element.Init((int)DICOM_TAGS_ENUM.I_MODALITY);
+			element.Init((int)DICOM_TAGS_ENUM.Modality);
             if(AdvancedFilter)
             {
                 element.Value = Modality;
@@ -160,7 +160,7 @@ namespace DICOMCommon
 			querySeq.insertElement(element);
 
 			// Start date
-			element.Init((int)DICOM_TAGS_ENUM.I_SCHEDULED_START_DATE);
+			element.Init((int)DICOM_TAGS_ENUM.ScheduledProcedureStepStartDate);
             // Without the advanced filter, IsToday limits the date to today and otherwise leaves
             // it open. With the advanced filter, DateRange is sent as it is.
             if (!AdvancedFilter)
@@ -175,7 +175,7 @@ namespace DICOMCommon
 			querySeq.insertElement(element);
             
             // Start time
-			element.Init((int)DICOM_TAGS_ENUM.I_SCHEDULED_START_TIME);
+			element.Init((int)DICOM_TAGS_ENUM.ScheduledProcedureStepStartTime);
             if(AdvancedFilter)
             {
                 element.Value = TimeRange;
@@ -183,17 +183,17 @@ namespace DICOMCommon
 			querySeq.insertElement(element);
 
 			// Step desc.
-            element.Init((int)DICOM_TAGS_ENUM.I_SCHEDULED_PROCEDURE_STEP_DESCRIPTION);
+            element.Init((int)DICOM_TAGS_ENUM.ScheduledProcedureStepDescription);
 			querySeq.insertElement(element);
 
 			// Step ID
-			element.Init((int)DICOM_TAGS_ENUM.I_SCHEDULED_PROCEDURE_STEP_ID);
+			element.Init((int)DICOM_TAGS_ENUM.ScheduledProcedureStepID);
 			querySeq.insertElement(element);
 
 			objIter = new DCXOBJIteratorClass();
 			objIter.Insert((querySeq as DCXOBJ));
 
-			element.Init((int)DICOM_TAGS_ENUM.I_SCHEDULED_PROCEDURE_STEP_SEQ);
+			element.Init((int)DICOM_TAGS_ENUM.ScheduledProcedureStepSequence);
 			element.Value = objIter;
 			(query as DCXOBJ).insertElement(element);
 

@@ -148,10 +148,10 @@ namespace DICOMCommon
         {
             // The character set is treated as Unicode when its value contains "192", as in "ISO_IR
             // 192".
-            bool useUnicode = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.I_SPECIFIC_CHARACTER_SET_TYPE, false).Contains("192");
+            bool useUnicode = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.SpecificCharacterSet, false).Contains("192");
 
-            PatientID = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.I_PATIENT_ID, useUnicode);
-            PatientName = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.I_PATIENT_NAME, useUnicode);
+            PatientID = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.PatientID, useUnicode);
+            PatientName = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.PatientName, useUnicode);
             LastName = PatientName;
             FirstName = "";
             // DICOM names are in the form Last^First. "DOE^JOHN" gives LastName DOE and FirstName
@@ -162,7 +162,7 @@ namespace DICOMCommon
                 LastName = patNames[0];
                 FirstName = patNames[1];
             }
-            string dateConvert = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.I_PATIENT_BIRTH_DATE, false);
+            string dateConvert = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.PatientBirthDate, false);
             OriginalPatientBirthDate = dateConvert;
             try
             {
@@ -176,12 +176,12 @@ namespace DICOMCommon
 
             PatientBirthDate = dateConvert;
 
-            PatientSex = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.I_PATIENT_SEX, false);
-            AccessionNumber = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.I_ACCESSION_NUMBER, false);
-            StudyUID = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.I_STUDY_INSTANCE_UID, false);
-            RequestedProcedureID = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.I_REQUESTED_PROCEDURE_ID, false);
-            RequestedProcedureDescription = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.I_REQUESTED_PROCEDURE_DESCRIPTION, useUnicode);
-            ReferringPhysiciansName = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.I_REFERRING_PHYSICIAN_NAME, useUnicode);
+            PatientSex = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.PatientSex, false);
+            AccessionNumber = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.AccessionNumber, false);
+            StudyUID = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.StudyInstanceUID, false);
+            RequestedProcedureID = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.RequestedProcedureID, false);
+            RequestedProcedureDescription = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.RequestedProcedureDescription, useUnicode);
+            ReferringPhysiciansName = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.ReferringPhysicianName, useUnicode);
 
             try
             {
@@ -200,19 +200,19 @@ namespace DICOMCommon
         /// </summary>
         private void ParseProcedureStep(DCXOBJ study)
         {
-            bool useUnicode = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.I_SPECIFIC_CHARACTER_SET_TYPE, false).Contains("192");
+            bool useUnicode = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.SpecificCharacterSet, false).Contains("192");
 
-            DCXOBJIterator iter = (study.getElementByTag((int)DICOM_TAGS_ENUM.I_SCHEDULED_PROCEDURE_STEP_SEQ).Value as DCXOBJIterator);
+            DCXOBJIterator iter = (study.getElementByTag((int)DICOM_TAGS_ENUM.ScheduledProcedureStepSequence).Value as DCXOBJIterator);
             while (!iter.AtEnd())
             {
                 DCXOBJ scheduledProcedureStep = iter.Get() as DCXOBJ;
 
-                ScheduledProcedureStepID = DCXFunctions.GetElementValueAsString(scheduledProcedureStep, (int)DICOM_TAGS_ENUM.I_SCHEDULED_PROCEDURE_STEP_ID, false);
-                ScheduledProcedureStepDescription = DCXFunctions.GetElementValueAsString(scheduledProcedureStep, (int)DICOM_TAGS_ENUM.I_SCHEDULED_PROCEDURE_STEP_DESCRIPTION, useUnicode);
-                Modality = DCXFunctions.GetElementValueAsString(scheduledProcedureStep, (int)DICOM_TAGS_ENUM.I_MODALITY, false);
-                StationName = DCXFunctions.GetElementValueAsString(scheduledProcedureStep, (int)DICOM_TAGS_ENUM.I_SCHEDULED_STATION_AE_TITLE, false);
+                ScheduledProcedureStepID = DCXFunctions.GetElementValueAsString(scheduledProcedureStep, (int)DICOM_TAGS_ENUM.ScheduledProcedureStepID, false);
+                ScheduledProcedureStepDescription = DCXFunctions.GetElementValueAsString(scheduledProcedureStep, (int)DICOM_TAGS_ENUM.ScheduledProcedureStepDescription, useUnicode);
+                Modality = DCXFunctions.GetElementValueAsString(scheduledProcedureStep, (int)DICOM_TAGS_ENUM.Modality, false);
+                StationName = DCXFunctions.GetElementValueAsString(scheduledProcedureStep, (int)DICOM_TAGS_ENUM.ScheduledStationAETitle, false);
 
-                string startDateConvert = DCXFunctions.GetElementValueAsString(scheduledProcedureStep, (int)DICOM_TAGS_ENUM.I_SCHEDULED_START_DATE, false);
+                string startDateConvert = DCXFunctions.GetElementValueAsString(scheduledProcedureStep, (int)DICOM_TAGS_ENUM.ScheduledProcedureStepStartDate, false);
                 if (startDateConvert != "")
                 {
                     OriginalProcedureStartDate = startDateConvert;
@@ -236,7 +236,7 @@ namespace DICOMCommon
                     ProcedureStartDate = startDateConvert;
                 }
 
-                string startTimeConvert = DCXFunctions.GetElementValueAsString(scheduledProcedureStep, (int)DICOM_TAGS_ENUM.I_SCHEDULED_START_TIME, false);
+                string startTimeConvert = DCXFunctions.GetElementValueAsString(scheduledProcedureStep, (int)DICOM_TAGS_ENUM.ScheduledProcedureStepStartTime, false);
                 // If there is no start time, the loop stops here, so ProcedureStartTime and
                 // OriginalProcedureStartTime stay null.
                 if (startTimeConvert == "")
@@ -292,74 +292,74 @@ namespace DICOMCommon
             {
                 // The character set sent here has to match the UseUnicode flag used when the text
                 // values are written.
-                DCXFunctions.InsertElement(query, DICOM_TAGS_ENUM.I_SPECIFIC_CHARACTER_SET_TYPE, false, "ISO_IR 192");
+                DCXFunctions.InsertElement(query, DICOM_TAGS_ENUM.SpecificCharacterSet, false, "ISO_IR 192");
             }
             else
             {
-                DCXFunctions.InsertElement(query, DICOM_TAGS_ENUM.I_SPECIFIC_CHARACTER_SET_TYPE, false, "ISO_IR 100");
+                DCXFunctions.InsertElement(query, DICOM_TAGS_ENUM.SpecificCharacterSet, false, "ISO_IR 100");
             }
 
             // patient ID
             if (qr.AdvancedFilter)
             {
-                DCXFunctions.InsertElement(query, DICOM_TAGS_ENUM.I_PATIENT_ID, qr.UseUnicode, qr.PatientID);
+                DCXFunctions.InsertElement(query, DICOM_TAGS_ENUM.PatientID, qr.UseUnicode, qr.PatientID);
             }
             else
             {
-                DCXFunctions.InsertElement(query, DICOM_TAGS_ENUM.I_PATIENT_ID, false, "");
+                DCXFunctions.InsertElement(query, DICOM_TAGS_ENUM.PatientID, false, "");
             }
 
             // patient name
             if (qr.AdvancedFilter)
             {
-                DCXFunctions.InsertElement(query, DICOM_TAGS_ENUM.I_PATIENT_NAME, qr.UseUnicode, qr.PatientName);
+                DCXFunctions.InsertElement(query, DICOM_TAGS_ENUM.PatientName, qr.UseUnicode, qr.PatientName);
             }
             else
             {
-                DCXFunctions.InsertElement(query, DICOM_TAGS_ENUM.I_PATIENT_NAME, false, "");
+                DCXFunctions.InsertElement(query, DICOM_TAGS_ENUM.PatientName, false, "");
             }
 
             // birth date
-            DCXFunctions.InsertElement(query, DICOM_TAGS_ENUM.I_PATIENT_BIRTH_DATE, false, "");
+            DCXFunctions.InsertElement(query, DICOM_TAGS_ENUM.PatientBirthDate, false, "");
 
             // patient gender
-            DCXFunctions.InsertElement(query, DICOM_TAGS_ENUM.I_PATIENT_SEX, false, "");
+            DCXFunctions.InsertElement(query, DICOM_TAGS_ENUM.PatientSex, false, "");
 
             // study UID
-            DCXFunctions.InsertElement(query, DICOM_TAGS_ENUM.I_STUDY_INSTANCE_UID, false, "");
+            DCXFunctions.InsertElement(query, DICOM_TAGS_ENUM.StudyInstanceUID, false, "");
 
             // accession number
             if (qr.AdvancedFilter)
             {
-                DCXFunctions.InsertElement(query, DICOM_TAGS_ENUM.I_ACCESSION_NUMBER, false, qr.AccessionNumber);
+                DCXFunctions.InsertElement(query, DICOM_TAGS_ENUM.AccessionNumber, false, qr.AccessionNumber);
             }
             else
             {
-                DCXFunctions.InsertElement(query, DICOM_TAGS_ENUM.I_ACCESSION_NUMBER, false, "");
+                DCXFunctions.InsertElement(query, DICOM_TAGS_ENUM.AccessionNumber, false, "");
             }
 
             // requestProcedureID
             if (qr.AdvancedFilter)
             {
-                DCXFunctions.InsertElement(query, DICOM_TAGS_ENUM.I_REQUESTED_PROCEDURE_ID, false, qr.RequestedProcedureID);
+                DCXFunctions.InsertElement(query, DICOM_TAGS_ENUM.RequestedProcedureID, false, qr.RequestedProcedureID);
             }
             else
             {
-                DCXFunctions.InsertElement(query, DICOM_TAGS_ENUM.I_REQUESTED_PROCEDURE_ID, false, "");
+                DCXFunctions.InsertElement(query, DICOM_TAGS_ENUM.RequestedProcedureID, false, "");
             }
 
             // referring physician
-            DCXFunctions.InsertElement(query, DICOM_TAGS_ENUM.I_REFERRING_PHYSICIAN_NAME, false, "");
+            DCXFunctions.InsertElement(query, DICOM_TAGS_ENUM.ReferringPhysicianName, false, "");
 
             // requestProcedureDescription
-            DCXFunctions.InsertElement(query, DICOM_TAGS_ENUM.I_REQUESTED_PROCEDURE_DESCRIPTION, false, "");
+            DCXFunctions.InsertElement(query, DICOM_TAGS_ENUM.RequestedProcedureDescription, false, "");
 
             // protocolID
-            DCXFunctions.InsertElement(query, DICOM_TAGS_ENUM.I_SCHEDULED_PROCEDURE_STEP_ID, false, "");
+            DCXFunctions.InsertElement(query, DICOM_TAGS_ENUM.ScheduledProcedureStepID, false, "");
 
             // protocolDescription
             DCXFunctions
-                .InsertElement(query, DICOM_TAGS_ENUM.I_SCHEDULED_PROCEDURE_STEP_DESCRIPTION, false, "");
+                .InsertElement(query, DICOM_TAGS_ENUM.ScheduledProcedureStepDescription, false, "");
 
             return query;
         }

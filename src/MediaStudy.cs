@@ -191,15 +191,15 @@ namespace DICOMCommon
                     if (isMultiframe)
                     {
                         media.SeriesInstanceUID = DCXFunctions.GetElementValueAsString(output,
-						    (int)DICOM_TAGS_ENUM.seriesInstanceUID,
+						    (int)DICOM_TAGS_ENUM.SeriesInstanceUID,
 						    false);
 
 				        media.SOPInstanceUID = DCXFunctions.GetElementValueAsString(output,
-						    (int)DICOM_TAGS_ENUM.sopInstanceUID,
+						    (int)DICOM_TAGS_ENUM.SOPInstanceUID,
                             false);
 
                         media.SOPClassUID = DCXFunctions.GetElementValueAsString(output,
-						    (int)DICOM_TAGS_ENUM.sopClassUid,
+						    (int)DICOM_TAGS_ENUM.SOPClassUID,
 						    false);
                     }
                     else

@@ -70,7 +70,7 @@ namespace DICOMCommon
         public DCXOBJ GetMyDICOM()
         {
             DCXOBJ item = new DCXOBJClass();
-            DCXFunctions.InsertElement(item, DICOM_TAGS_ENUM.I_SERIES_INSTANCE_UID, false, SeriesInstanceUID);
+            DCXFunctions.InsertElement(item, DICOM_TAGS_ENUM.SeriesInstanceUID, false, SeriesInstanceUID);
             DCXOBJIterator instances = new DCXOBJIteratorClass();
             foreach (RelationshipSOPInstance instance in Instances)
                 instances.Insert(instance.GetMyDICOM());

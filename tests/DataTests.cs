@@ -181,8 +181,8 @@ namespace DICOMCommon.Tests
             Assert.Equal(new DateTime(2026, 12, 14).ToShortDateString(), step.ProcedureStartDate);
 
             DCXOBJ study = DicomQueryEntry.CreateQueryObject();
-            DCXFunctions.InsertElement(study, DICOM_TAGS_ENUM.t_00080061, false, "CT\\MR\\");
-            DCXFunctions.InsertElement(study, DICOM_TAGS_ENUM.t_00100010, false, "Roe^Jane");
+            DCXFunctions.InsertElement(study, DICOM_TAGS_ENUM.ModalitiesInStudy, false, "CT\\MR\\");
+            DCXFunctions.InsertElement(study, DICOM_TAGS_ENUM.PatientName, false, "Roe^Jane");
             study.saveFile(Path.Combine(folder, "study.dcm"));
             study.openFile(Path.Combine(folder, "study.dcm"));
             DicomQueryEntry entry = new DicomQueryEntry(study);

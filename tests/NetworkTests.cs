@@ -246,7 +246,7 @@ namespace DICOMCommon.Tests
             string path = Path.Combine(_dir, name);
             DCXOBJ obj = new DCXOBJClass();
             DCXFunctions.InsertElement(obj, DICOM_TAGS_ENUM.SOPClassUID, false, "1.2.840.10008.5.1.4.1.1.7");
-            DCXFunctions.InsertElement(obj, DICOM_TAGS_ENUM.SOPInstanceUID, false, new DCXUIDClass().CreateUID(UID_TYPE.UID_SERIES));
+            DCXFunctions.InsertElement(obj, DICOM_TAGS_ENUM.SOPInstanceUID, false, new DCXUIDClass().CreateUID(UID_TYPE.UID_TYPE_SERIES));
             obj.saveFile(path);
             return path;
         }

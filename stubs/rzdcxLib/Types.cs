@@ -18,8 +18,8 @@ namespace rzdcxLib
     /// <summary>0 generic, 1 study, 2 series, 3 instance.</summary>
     public enum UID_TYPE
     {
-        UID_TYPE_STUDY = 1, UID_STUDY = 1,
-        UID_TYPE_SERIES = 2, UID_SERIES = 2
+        UID_TYPE_STUDY = 1,
+        UID_TYPE_SERIES = 2
     }
 
     /// <summary>Errors are always logged; INFO adds a line per association, DEBUG one per message.</summary>
