@@ -40,7 +40,6 @@ namespace DICOMCommon
                 // One DCXOBJ is reused for every path. openFile loads each file into it before
                 // that file is processed.
                 DCXOBJ obj = new DCXOBJ();
-                Int32 i = 1;
                 foreach (String pathIn in filesToAnonymize)
                 {
                     obj.openFile(pathIn);
@@ -49,7 +48,6 @@ namespace DICOMCommon
                     CreateOrFindGuidValues(obj);
                     AnonymizeDICOM(obj, RemovePrivateTags);                  
                     obj.saveFile(pathIn);
-                    i++;
                 }
             }
             catch (Exception ex)
@@ -721,10 +719,10 @@ namespace DICOMCommon
         }
 
         /// <summary>
-        /// The library's numeric code for the sequence (SQ) value representation, used to spot
+        /// The library's code for the sequence (SQ) value representation, used to spot
         /// elements that hold items.
         /// </summary>
-        private const VR_CODE SequenceVr = (VR_CODE)18;
+        private const VR_CODE SequenceVr = VR_CODE.VR_CODE_SQ;
 
         /// <summary>
         /// Numeric UID_TYPE codes passed to CreateUID. They also form part of the mapping keys, so
@@ -733,8 +731,8 @@ namespace DICOMCommon
         private static class UidTypes
         {
             public const UID_TYPE Generic = (UID_TYPE)0;
-            public const UID_TYPE Study = (UID_TYPE)1;
-            public const UID_TYPE Series = (UID_TYPE)2;
+            public const UID_TYPE Study = UID_TYPE.UID_TYPE_STUDY;
+            public const UID_TYPE Series = UID_TYPE.UID_TYPE_SERIES;
             public const UID_TYPE Instance = (UID_TYPE)3;
         }
 

@@ -478,7 +478,6 @@ namespace DICOMCommon
                         string format = "yyyyMMdd";
                         CultureInfo provider = CultureInfo.InvariantCulture;
                         DateTime StudyDate = DateTime.ParseExact(_AllStudies[i].Study_Date, format, provider);
-                        String date = StudyDate.ToShortDateString();
                         if (fltr.checkDateExact && StudyDate.Date != fltr.dateExact.Date)
                         {
                             _AllStudies.Remove(_AllStudies[i]);continue;
@@ -561,14 +560,14 @@ namespace DICOMCommon
         {
             // One row per 25 pixels of grid height, with at least one row. For example, a height
             // of 510 gives 20 rows, and 45 studies then give 3 pages.
-            _PageSize =(int) gridHeight / 25;
+            _PageSize = gridHeight / 25;
             if(_PageSize==0)
             {
                 _PageSize = 1;
             }
             // Uses the current study count, so call this after ReloadAllStudies. It also returns
             // to page 1.
-            _TotalPageCount = (int)Math.Ceiling((decimal)this.AllStudiesCount / (decimal)_PageSize);
+            _TotalPageCount = (int)Math.Ceiling((decimal)this.AllStudiesCount / _PageSize);
             _CurrentPageNumber = 1;
         }
 

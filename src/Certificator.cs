@@ -37,7 +37,7 @@ namespace DICOMCommon
             // value is accepted, not that the store has certificates.
             try
             {
-                X509Store storeTest = new X509Store(StoreName.My, (StoreLocation)StorInt);
+                new X509Store(StoreName.My, (StoreLocation)StorInt);
                 return true;
             }
             catch

@@ -206,9 +206,9 @@ namespace DICOMCommon
             {
                 int[] f = el.ValueArray as int[];
                 if (f.Length > 1)
-                    return new PointF((float)f[0], (float)f[1]);
+                    return new PointF(f[0], f[1]);
                 else
-                    return new PointF((float)f[0], (float)f[0]);
+                    return new PointF(f[0], f[0]);
             }
         }
     }

@@ -96,7 +96,7 @@ namespace DICOMCommon
         {
             // Throws if the element is missing, because the result of GetElement is used without a
             // check.
-            string s = ((DCXELM)obj.GetElement((int)DICOM_TAGS_ENUM.ImagePositionPatient)).Value.ToString();
+            string s = obj.GetElement((int)DICOM_TAGS_ENUM.ImagePositionPatient).Value.ToString();
 
             int idx = s.LastIndexOf("\\");
             if (idx >= 0)
@@ -172,7 +172,7 @@ namespace DICOMCommon
                         {
                             // If opening fails, reading an element from the empty object is
                             // expected to throw, so the outer catch skips this file.
-                            newObj.getElementByTag(((int)DICOM_TAGS_ENUM.SOPClassUID));
+                            newObj.getElementByTag((int)DICOM_TAGS_ENUM.SOPClassUID);
                         }
 
                         newBin = GetInfoFromDICOMObject(newObj);
@@ -216,15 +216,15 @@ namespace DICOMCommon
             {
                 // Patient name and ID are decoded as UTF-8 only when Specific Character Set
                 // contains "192"; UIDs and numeric fields are always read without Unicode.
-                bool UseUncode =  DCXFunctions.GetElementValueAsString(obj, (int)(DICOM_TAGS_ENUM.SpecificCharacterSet),false).Contains("192");
-                newBin.Patient_Name = DCXFunctions.GetElementValueAsString(obj, (int)(DICOM_TAGS_ENUM.PatientName), UseUncode);
-                newBin.Patient_ID = DCXFunctions.GetElementValueAsString(obj, (int)(DICOM_TAGS_ENUM.PatientID),UseUncode);
-                newBin.Study_Instance_UID = DCXFunctions.GetElementValueAsString(obj, (int)(DICOM_TAGS_ENUM.StudyInstanceUID),false);
-                newBin.Series_Instance_UID = DCXFunctions.GetElementValueAsString(obj, (int)(DICOM_TAGS_ENUM.SeriesInstanceUID),false);
-                newBin.Columns = DCXFunctions.GetElementValueAsString(obj, (int)(DICOM_TAGS_ENUM.Columns),false);
-                newBin.Rows = DCXFunctions.GetElementValueAsString(obj, (int)(DICOM_TAGS_ENUM.Rows),false);
-                newBin.Image_Type = DCXFunctions.GetElementValueAsString(obj, (int)(DICOM_TAGS_ENUM.ImageType),false);
-                newBin.Image_Orientation_Patient = DCXFunctions.GetElementValueAsString(obj, (int)(DICOM_TAGS_ENUM.ImageOrientationPatient),false);
+                bool UseUncode =  DCXFunctions.GetElementValueAsString(obj, (int)DICOM_TAGS_ENUM.SpecificCharacterSet,false).Contains("192");
+                newBin.Patient_Name = DCXFunctions.GetElementValueAsString(obj, (int)DICOM_TAGS_ENUM.PatientName, UseUncode);
+                newBin.Patient_ID = DCXFunctions.GetElementValueAsString(obj, (int)DICOM_TAGS_ENUM.PatientID,UseUncode);
+                newBin.Study_Instance_UID = DCXFunctions.GetElementValueAsString(obj, (int)DICOM_TAGS_ENUM.StudyInstanceUID,false);
+                newBin.Series_Instance_UID = DCXFunctions.GetElementValueAsString(obj, (int)DICOM_TAGS_ENUM.SeriesInstanceUID,false);
+                newBin.Columns = DCXFunctions.GetElementValueAsString(obj, (int)DICOM_TAGS_ENUM.Columns,false);
+                newBin.Rows = DCXFunctions.GetElementValueAsString(obj, (int)DICOM_TAGS_ENUM.Rows,false);
+                newBin.Image_Type = DCXFunctions.GetElementValueAsString(obj, (int)DICOM_TAGS_ENUM.ImageType,false);
+                newBin.Image_Orientation_Patient = DCXFunctions.GetElementValueAsString(obj, (int)DICOM_TAGS_ENUM.ImageOrientationPatient,false);
             }
             catch (Exception)
             {

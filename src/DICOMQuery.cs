@@ -131,7 +131,7 @@ namespace DICOMCommon
             // Results are read with transcoding only when the returned character set names ISO_IR
             // 192, so text tags are decoded as UTF-8 only for Unicode replies; dates, sex and UIDs
             // are always read without it.
-            bool useTranscoding = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.SpecificCharacterSet, false).Contains("192"); ;
+            bool useTranscoding = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.SpecificCharacterSet, false).Contains("192");
 
             PatientID = DCXFunctions.GetElementValueAsString(study, (int)DICOM_TAGS_ENUM.PatientID, useTranscoding);
             // The toolkit helper can hand back the literal "<null>" for patient ID; it is turned

@@ -382,7 +382,7 @@ namespace DICOMCommon
 
                 Alias.AppendChild(nodeSeq);
                 counter++;
-                rzdcxLib.DCXELMIterator itElm = (it.Get()).iterator();
+                rzdcxLib.DCXELMIterator itElm = it.Get().iterator();
                 LoadFromIterator(itElm, doc, nodeSeq, ForEdit, UseUnicode);
                 if (itElm != null && System.Runtime.InteropServices.Marshal.IsComObject(itElm))
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(itElm);
@@ -398,7 +398,7 @@ namespace DICOMCommon
         public static void SaveStructure(XmlDocument doc, string PathToDICOM)
         {
             bool UseUnicode = false;
-            XmlAttribute attr = (XmlAttribute)doc.DocumentElement.Attributes["UseUnicode"];
+            XmlAttribute attr = doc.DocumentElement.Attributes["UseUnicode"];
             if (attr != null)
             {
                 UseUnicode = attr.Value == "true";
@@ -444,7 +444,7 @@ namespace DICOMCommon
         /// </summary>
         public static string GetAttributeText(XmlNode inXmlNode, string name)
         {
-            XmlAttribute attr = inXmlNode.Attributes == null ? null : (XmlAttribute)(inXmlNode.Attributes[name]);
+            XmlAttribute attr = inXmlNode.Attributes == null ? null : inXmlNode.Attributes[name];
             return attr == null ? null : attr.Value;
         }
         /// <summary>
@@ -465,7 +465,7 @@ namespace DICOMCommon
         /// </summary>
         public static void SetID(XmlNode node)
         {
-            XmlAttribute attr = node.Attributes == null ? null : (XmlAttribute)(node.Attributes["ID"]);
+            XmlAttribute attr = node.Attributes == null ? null : node.Attributes["ID"];
             if (attr != null)
                 attr.Value = NodeId.ToString();
             NodeId++;

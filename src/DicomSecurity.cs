@@ -166,7 +166,6 @@ namespace DICOMCommon
 
         private ClientSecurity FindClientSecurity(SecurityType pClientType, String pAETitle, String pHost, String pPort)
         {
-            ClientSecurity retVal = null;
             foreach (ClientSecurity iClientSecurity in _ClientSecurities)
             {
                 if (iClientSecurity.IsEqual(pClientType, pAETitle, pHost, pPort))
@@ -174,7 +173,7 @@ namespace DICOMCommon
                     return iClientSecurity;
                 }
             }
-            return retVal;
+            return null;
         }
 
         /// <summary>

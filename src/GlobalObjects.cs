@@ -91,7 +91,7 @@ namespace DICOMCommon
                     {
                         obj.openFile(PathToView); if (obj.FileMetaInfoExists)
                         {
-                            DCXELM tag = obj.GetElement(0x41130);
+                            DCXELM tag = obj.GetElement((int)DICOM_TAGS_ENUM.FileSetID);
                             if (tag != null)
                             {
                                 if (tag.Value != null)
@@ -134,7 +134,7 @@ namespace DICOMCommon
                             string[] allFilePaths = Directory.GetFiles(pFolder, "*.*", System.IO.SearchOption.AllDirectories);
                             // Per-file errors are swallowed so that one locked file does not stop
                             // the rest.
-                            foreach (string filepath in allFilePaths) { try { File.Delete(filepath); } catch (Exception ex) { string e = ex.Message; } }
+                            foreach (string filepath in allFilePaths) { try { File.Delete(filepath); } catch (Exception) { } }
                             if (pFolder.Contains("EDITED"))
                             {
                                 // Directory.Delete without recursion only removes empty folders,
@@ -142,7 +142,7 @@ namespace DICOMCommon
                                 // so that subfolders go before the folders that hold them.
                                 string[] strPaths = Directory.GetDirectories(pFolder, "*.*", System.IO.SearchOption.AllDirectories);
                                 Array.Reverse(strPaths);
-                                foreach (string path in strPaths) { try { Directory.Delete(path); } catch (Exception ex) { string e = ex.Message; } }
+                                foreach (string path in strPaths) { try { Directory.Delete(path); } catch (Exception) { } }
                             }
                             // These fixed folders are emptied but kept. The checks use Contains on
                             // the whole path, so any folder whose path includes these words is

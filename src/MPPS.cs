@@ -84,7 +84,7 @@ namespace DICOMCommon
             // An empty study UID from the worklist is replaced by a freshly generated one, so the
             // create message always carries a study UID. A null value is not empty and passes
             // through unchanged.
-            _StudyUID = _StudyUID = procInfo.StudyInstanceUID != string.Empty ? procInfo.StudyInstanceUID :
+            _StudyUID = procInfo.StudyInstanceUID != string.Empty ? procInfo.StudyInstanceUID :
                                                                     uid.CreateUID(UID_TYPE.UID_TYPE_STUDY);
 
             _Modality = procInfo.Modality;
@@ -289,7 +289,6 @@ namespace DICOMCommon
         {
             DCXOBJ output = new DCXOBJClass();
             DCXELM ppa = new DCXELMClass();
-            DCXUID uid = new DCXUIDClass();
 
             DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.StudyInstanceUID, false, _StudyUID);
 
@@ -305,10 +304,9 @@ namespace DICOMCommon
             DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.ScheduledProcedureStepID, false, _ScheduledProcedureStepID);
             DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.ScheduledProcedureStepDescription, _UseUnicode, _ScheduledProcedureStepDescription);
             DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.ScheduledProtocolCodeSequence, false, "");
-            DCXOBJ requested_procedure = output as DCXOBJ;
 
             DCXOBJIterator requested_procedure_sequence = new DCXOBJIteratorClass();
-            requested_procedure_sequence.Insert(requested_procedure);
+            requested_procedure_sequence.Insert(output);
             ppa.Init((int)DICOM_TAGS_ENUM.ScheduledStepAttributesSequence);
             ppa.Value = requested_procedure_sequence;
 

@@ -191,13 +191,13 @@ namespace DICOMCommon
 			querySeq.insertElement(element);
 
 			objIter = new DCXOBJIteratorClass();
-			objIter.Insert((querySeq as DCXOBJ));
+			objIter.Insert(querySeq);
 
 			element.Init((int)DICOM_TAGS_ENUM.ScheduledProcedureStepSequence);
 			element.Value = objIter;
-			(query as DCXOBJ).insertElement(element);
+			query.insertElement(element);
 
-			return (query as DCXOBJ);
+			return query;
 		}
   
 	}

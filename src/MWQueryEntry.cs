@@ -284,7 +284,6 @@ namespace DICOMCommon
         /// </summary>
         public static DCXOBJ CreateQueryObject(MWQuery qr)
         {
-            DCXELM element = new DCXELMClass();
             DCXOBJ query = new DCXOBJClass();
 
             // specific char set

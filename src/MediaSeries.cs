@@ -34,7 +34,7 @@ namespace DICOMCommon
         {
             IDCXUID dcxUID = new DCXUIDClass();
             _SeriesInstanceUID = dcxUID.CreateUID(UID_TYPE.UID_TYPE_SERIES);
-            _SeriesNumber = (pSeriesNumber).ToString();
+            _SeriesNumber = pSeriesNumber.ToString();
 
             _MediaList = new List<BaseMedia>();
             _SeriesOutputPath = studyPath;

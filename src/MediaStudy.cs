@@ -45,7 +45,7 @@ namespace DICOMCommon
             }
             if (parameters.useLocalArchive)
             {
-                outputFolder = (outputFolder + Path.DirectorySeparatorChar + prInfo.StudyInstanceUID);
+                outputFolder = outputFolder + Path.DirectorySeparatorChar + prInfo.StudyInstanceUID;
                 Directory.CreateDirectory(outputFolder);
             }
             prInfo.OutputPath = outputFolder; //  has to be after updating output path

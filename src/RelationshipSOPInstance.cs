@@ -36,7 +36,6 @@ namespace DICOMCommon
         public rzdcxLib.DCXOBJ GetMyDICOM()
         {
             rzdcxLib.DCXOBJ obj = new rzdcxLib.DCXOBJClass();
-            rzdcxLib.DCXELM elm = new rzdcxLib.DCXELMClass();
             DCXFunctions.InsertElement(obj
                                      , rzdcxLib.DICOM_TAGS_ENUM.ReferencedSOPClassUID
                                      , false, SOPClassUID);
