@@ -64,7 +64,7 @@ namespace DICOMCommon
             newPatName = CreateOrFindGuidValue(Tags.PatientName, 7, GetTagValue(obj, Tags.PatientName));
         }
         
-        static string CreateOrFindGuidValue(DICOM_TAGS_ENUM dICOM_TAGS_ENUM, int lengthOfsubstring, string oldValue)
+        static string CreateOrFindGuidValue(DICOM_TAGS_ENUM tag, int lengthOfsubstring, string oldValue)
         {
             // An absent or empty source value stays empty and is never stored. This means blank
             // values are never linked across files.
@@ -72,7 +72,7 @@ namespace DICOMCommon
                 return "";
             String newValue;
 
-            string key = dICOM_TAGS_ENUM + "_" + oldValue;
+            string key = tag + "_" + oldValue;
 
             if (UID.TryGetValue(key, out newValue))
                 return newValue;

@@ -136,7 +136,7 @@ namespace DICOMCommon
             return false;
         }
         //-----------------------------------------------------------------------
-        private X509Certificate2 GetCertificateFromStore(StoreLocation loc, string pCertificate, bool IsThumb)
+        private X509Certificate2 GetCertificateFromStore(StoreLocation loc, string pCertificate, bool IsSubjectName)
         {
             // Searches only the personal ("My") store at the given location.
             X509Store store = new X509Store(StoreName.My, loc);
@@ -147,9 +147,7 @@ namespace DICOMCommon
             {
                 X509Certificate2 currentCert = en.Current;
 
-                // When IsThumb is true the comparison uses the subject name, and when it is false
-                // it uses the thumbprint; callers pass the flag with this meaning.
-                if (IsThumb)
+                if (IsSubjectName)
                 {
                     if (currentCert.SubjectName.Name != null && currentCert.SubjectName.Name == pCertificate)
                     {

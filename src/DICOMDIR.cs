@@ -216,9 +216,9 @@ namespace DICOMCommon
             {
                 // Patient name and ID are decoded as UTF-8 only when Specific Character Set
                 // contains "192"; UIDs and numeric fields are always read without Unicode.
-                bool UseUncode =  DCXFunctions.GetElementValueAsString(obj, (int)DICOM_TAGS_ENUM.SpecificCharacterSet,false).Contains("192");
-                newBin.Patient_Name = DCXFunctions.GetElementValueAsString(obj, (int)DICOM_TAGS_ENUM.PatientName, UseUncode);
-                newBin.Patient_ID = DCXFunctions.GetElementValueAsString(obj, (int)DICOM_TAGS_ENUM.PatientID,UseUncode);
+                bool UseUnicode =  DCXFunctions.GetElementValueAsString(obj, (int)DICOM_TAGS_ENUM.SpecificCharacterSet,false).Contains("192");
+                newBin.Patient_Name = DCXFunctions.GetElementValueAsString(obj, (int)DICOM_TAGS_ENUM.PatientName, UseUnicode);
+                newBin.Patient_ID = DCXFunctions.GetElementValueAsString(obj, (int)DICOM_TAGS_ENUM.PatientID,UseUnicode);
                 newBin.Study_Instance_UID = DCXFunctions.GetElementValueAsString(obj, (int)DICOM_TAGS_ENUM.StudyInstanceUID,false);
                 newBin.Series_Instance_UID = DCXFunctions.GetElementValueAsString(obj, (int)DICOM_TAGS_ENUM.SeriesInstanceUID,false);
                 newBin.Columns = DCXFunctions.GetElementValueAsString(obj, (int)DICOM_TAGS_ENUM.Columns,false);

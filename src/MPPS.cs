@@ -245,12 +245,12 @@ namespace DICOMCommon
         /// </summary>
         public void Set(PPSState ToSend)
         {
-            DCXAPP mpps_create = new DCXAPPClass();
-            mpps_create.LogLevel = GlobalObjects.LogLevel;
-            mpps_create.StartLogging(Path.Combine(GlobalObjects.PathToLogs, "LastMPPSSet.log"));
+            DCXAPP mpps_set = new DCXAPPClass();
+            mpps_set.LogLevel = GlobalObjects.LogLevel;
+            mpps_set.StartLogging(Path.Combine(GlobalObjects.PathToLogs, "LastMPPSSet.log"));
             try
             {
-                mpps_create.ConnectionTimeout = _NetConnectionInfo.Timeout;
+                mpps_set.ConnectionTimeout = _NetConnectionInfo.Timeout;
             
                 // Any state other than COMPLETED, IN_PROGRESS included, builds the DISCONTINUED
                 // message.
@@ -274,8 +274,8 @@ namespace DICOMCommon
             }
             finally
             {
-                mpps_create.FlushLog();
-                mpps_create.StopLogging();
+                mpps_set.FlushLog();
+                mpps_set.StopLogging();
             }
         }
 
@@ -287,79 +287,79 @@ namespace DICOMCommon
         /// </summary>
         private DCXOBJ BuildNCreateObject()
         {
-            DCXOBJ output = new DCXOBJClass();
+            DCXOBJ requested_procedure = new DCXOBJClass();
             DCXELM ppa = new DCXELMClass();
 
-            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.StudyInstanceUID, false, _StudyUID);
+            DCXFunctions.InsertElement(requested_procedure, DICOM_TAGS_ENUM.StudyInstanceUID, false, _StudyUID);
 
-            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.ReferencedStudySequence, false, "");
+            DCXFunctions.InsertElement(requested_procedure, DICOM_TAGS_ENUM.ReferencedStudySequence, false, "");
 
-            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.AccessionNumber, false, _AccessionNumber);
+            DCXFunctions.InsertElement(requested_procedure, DICOM_TAGS_ENUM.AccessionNumber, false, _AccessionNumber);
 
 
-            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.RequestedProcedureID, false, _RequestedProcedureID);
-            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.RequestedProcedureDescription, _UseUnicode, _RequestedProcedureDescription);
+            DCXFunctions.InsertElement(requested_procedure, DICOM_TAGS_ENUM.RequestedProcedureID, false, _RequestedProcedureID);
+            DCXFunctions.InsertElement(requested_procedure, DICOM_TAGS_ENUM.RequestedProcedureDescription, _UseUnicode, _RequestedProcedureDescription);
 
             // ------- scheduled_step sequence item ---------
-            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.ScheduledProcedureStepID, false, _ScheduledProcedureStepID);
-            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.ScheduledProcedureStepDescription, _UseUnicode, _ScheduledProcedureStepDescription);
-            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.ScheduledProtocolCodeSequence, false, "");
+            DCXFunctions.InsertElement(requested_procedure, DICOM_TAGS_ENUM.ScheduledProcedureStepID, false, _ScheduledProcedureStepID);
+            DCXFunctions.InsertElement(requested_procedure, DICOM_TAGS_ENUM.ScheduledProcedureStepDescription, _UseUnicode, _ScheduledProcedureStepDescription);
+            DCXFunctions.InsertElement(requested_procedure, DICOM_TAGS_ENUM.ScheduledProtocolCodeSequence, false, "");
 
             DCXOBJIterator requested_procedure_sequence = new DCXOBJIteratorClass();
-            requested_procedure_sequence.Insert(output);
+            requested_procedure_sequence.Insert(requested_procedure);
             ppa.Init((int)DICOM_TAGS_ENUM.ScheduledStepAttributesSequence);
             ppa.Value = requested_procedure_sequence;
 
 
-            DCXOBJ output2 = new DCXOBJClass();
-            output2.insertElement(ppa);
-            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.PatientName, _UseUnicode,_PatientName);
-            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.PatientID, _UseUnicode, _PatientID);
-            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.PatientBirthDate,false,_PatientBirthdate);
-            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.PatientSex,false, _PatientSex);
+            DCXOBJ output = new DCXOBJClass();
+            output.insertElement(ppa);
+            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.PatientName, _UseUnicode,_PatientName);
+            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.PatientID, _UseUnicode, _PatientID);
+            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.PatientBirthDate,false,_PatientBirthdate);
+            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.PatientSex,false, _PatientSex);
 
-            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.ReferencedPatientSequence, false, "");
+            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.ReferencedPatientSequence, false, "");
 
             // The step ID comes from the current time to the second, 14 characters, within the
             // 16 that the attribute holds.
-            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.PerformedProcedureStepID, false, DateTime.Now.ToString("yyyyMMddHHmmss"));
+            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.PerformedProcedureStepID, false, DateTime.Now.ToString("yyyyMMddHHmmss"));
             
-            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.PerformedStationAETitle, false, _NetConnectionInfo.CallingAETitle);
-            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.PerformedStationName, _UseUnicode, _StationName);
+            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.PerformedStationAETitle, false, _NetConnectionInfo.CallingAETitle);
+            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.PerformedStationName, _UseUnicode, _StationName);
             
-            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.PerformedLocation, false, "");
+            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.PerformedLocation, false, "");
             
             //CS  00400252 PPS_STATUS
-            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.PerformedProcedureStepStatus, false, "IN PROGRESS");
+            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.PerformedProcedureStepStatus, false, "IN PROGRESS");
             
             //CS  00400254 PPS_DESCRIPTION
-            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.PerformedProcedureStepDescription, false, "");
+            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.PerformedProcedureStepDescription, false, "");
             
             //DA  00400244 PPS_START_DATE
-            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.PerformedProcedureStepStartDate, DateTime.Now);
+            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.PerformedProcedureStepStartDate, DateTime.Now);
             
             //TM  00400245 PPS_START_TIME
-            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.PerformedProcedureStepStartTime, DateTime.Now);
+            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.PerformedProcedureStepStartTime, DateTime.Now);
 
-            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.PerformedProcedureTypeDescription, false, "");
+            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.PerformedProcedureTypeDescription, false, "");
 
-            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.ProcedureCodeSequence, false, "");
+            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.ProcedureCodeSequence, false, "");
             
             // The end date and end time are sent empty here. The DISCONTINUED message fills them
             // in.
-            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.PerformedProcedureStepEndDate, false, "");
+            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.PerformedProcedureStepEndDate, false, "");
             
-            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.PerformedProcedureStepEndTime, false, "");
+            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.PerformedProcedureStepEndTime, false, "");
 
             //CS  00080060 MODALITY
-            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.Modality, false, _Modality);
+            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.Modality, false, _Modality);
 
-            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.StudyID, false, "");
+            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.StudyID, false, "");
 
-            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.PerformedProtocolCodeSequence, false, "");
+            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.PerformedProtocolCodeSequence, false, "");
             
-            DCXFunctions.InsertElement(output2, DICOM_TAGS_ENUM.PerformedSeriesSequence, false, "");
-            return output2;
+            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.PerformedSeriesSequence, false, "");
+            return output;
         }
 
 
@@ -384,27 +384,27 @@ namespace DICOMCommon
         /// </summary>
         private DCXOBJ BuildNSetDISCONTINUEDObject()
         {
-            DCXOBJ output3 = new DCXOBJClass();
-            DCXELM element3 = new DCXELMClass();
+            DCXOBJ output = new DCXOBJClass();
+            DCXELM series_sequence = new DCXELMClass();
 
-            DCXFunctions.InsertElement(output3, DICOM_TAGS_ENUM.PerformedProcedureStepStatus, false, "DISCONTINUED");
+            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.PerformedProcedureStepStatus, false, "DISCONTINUED");
 
-            DCXFunctions.InsertElement(output3, DICOM_TAGS_ENUM.PerformedProcedureStepDescription, _UseUnicode, _ScheduledProcedureStepDescription);
+            DCXFunctions.InsertElement(output, DICOM_TAGS_ENUM.PerformedProcedureStepDescription, _UseUnicode, _ScheduledProcedureStepDescription);
             
-            InsertCommonValuesForNSetPPS(output3);
+            InsertCommonValuesForNSetPPS(output);
             
-            DCXOBJIterator DCXOBJIterator = new DCXOBJIteratorClass();
+            DCXOBJIterator series_items = new DCXOBJIteratorClass();
             DCXOBJ series_item = new DCXOBJClass();
 
             DCXFunctions.InsertElement(series_item, DICOM_TAGS_ENUM.SeriesInstanceUID, false, (new DCXUIDClass()).CreateUID(UID_TYPE.UID_TYPE_SERIES));
             InsertCommonValuesForNSetSeries(series_item);
-            DCXOBJIterator.Insert(series_item);
-            element3.Init((int)DICOM_TAGS_ENUM.PerformedSeriesSequence);
-            element3.Value = DCXOBJIterator;
-            output3.insertElement(element3);
+            series_items.Insert(series_item);
+            series_sequence.Init((int)DICOM_TAGS_ENUM.PerformedSeriesSequence);
+            series_sequence.Value = series_items;
+            output.insertElement(series_sequence);
 
 
-            return output3;
+            return output;
 
         }
 
