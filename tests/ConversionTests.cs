@@ -12,7 +12,7 @@ using Xunit;
 namespace DICOMCommon.Tests
 {
     /// <summary>
-    /// Jobs 1 and 2: a procedure's media converted as a host does it, then DICOMDIR and CD folders;
+    /// A procedure's media converted as a host does it, then DICOMDIR and CD folders;
     /// every file written is read back by dcmtk.
     /// </summary>
     public class ConversionTests : IDisposable

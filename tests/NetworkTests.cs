@@ -14,7 +14,7 @@ using Xunit;
 namespace DICOMCommon.Tests
 {
     /// <summary>
-    /// Job 4: the library talks to the DICOM peers that peers.sh starts on 127.0.0.1 (storescp,
+    /// The library talks to the DICOM peers that peers.sh starts on 127.0.0.1 (storescp,
     /// storescp over TLS, wlmscpfs, dcmqrscp and the Node SCP of peers/scp.js).
     /// </summary>
     public class NetworkTests : IDisposable
