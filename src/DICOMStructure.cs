@@ -40,17 +40,17 @@ namespace DICOMCommon
             XmlElement elDoc = null;
             // elDoc stays null when the path is already cached. The cached tree is then returned
             // without reading the file again, whatever ForEdit is.
-            XmlDocument doc = LoadStructureStepOne(PathToDICOM, ref elDoc);
+            XmlDocument doc = FindOrStartStructure(PathToDICOM, ref elDoc);
             if (elDoc == null)
                 return doc;
-            LoadStructureStepTwo(PathToDICOM, obj, true, doc, elDoc);
+            FillStructure(PathToDICOM, obj, true, doc, elDoc);
             return doc;
         }
 
         public static XmlDocument LoadStructure(string PathToDICOM, bool ForEdit)
         {
             XmlElement elDoc = null;
-            XmlDocument doc = LoadStructureStepOne(PathToDICOM, ref elDoc);
+            XmlDocument doc = FindOrStartStructure(PathToDICOM, ref elDoc);
             if (elDoc == null)
                 return doc;
             rzdcxLib.DCXOBJ obj = new rzdcxLib.DCXOBJClass();
@@ -65,12 +65,12 @@ namespace DICOMCommon
                 // attached.
                 throw new Exception("Not valid DICOM file");
             }
-            LoadStructureStepTwo(PathToDICOM, obj, ForEdit, doc, elDoc);
+            FillStructure(PathToDICOM, obj, ForEdit, doc, elDoc);
             return doc;
         }
 
 
-        private static XmlDocument LoadStructureStepOne(string PathToDICOM, ref XmlElement elDoc)
+        private static XmlDocument FindOrStartStructure(string PathToDICOM, ref XmlElement elDoc)
         {
             if (!System.IO.File.Exists(PathToDICOM))
                 throw new Exception("File '" + PathToDICOM + "' doesn't exist");
@@ -90,7 +90,7 @@ namespace DICOMCommon
             return doc;
         }
 
-        private static void LoadStructureStepTwo(string PathToDICOM, rzdcxLib.DCXOBJ obj, bool ForEdit, XmlDocument doc, XmlElement elDoc)
+        private static void FillStructure(string PathToDICOM, rzdcxLib.DCXOBJ obj, bool ForEdit, XmlDocument doc, XmlElement elDoc)
         {
             // File meta elements come first, are marked IsMeta and are never read as Unicode. They
             // take the lowest IDs.
